@@ -4,6 +4,7 @@
 // out of line so Harmony can reach them.
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -41,6 +42,7 @@ public class SelectableLevel : ScriptableObject
     public string PlanetName = "";
     public int levelID;
     public bool spawnEnemiesAndScrap = true;
+    public List<Item> spawnableScrap = new();
 }
 
 public class ScanNodeProperties : MonoBehaviour
@@ -71,6 +73,13 @@ public class GrabbableObject : NetworkBehaviour
     public float fallTime;
     public int scrapValue;
     public MeshRenderer mainObjectRenderer;
+
+    public void SetScrapValue(int setValueTo)
+    {
+        scrapValue = setValueTo;
+        var scan = GetComponentInChildren<ScanNodeProperties>(true);
+        if (scan != null) scan.subText = $"Value: ${setValueTo}";
+    }
 }
 
 public class PhysicsProp : GrabbableObject { }
@@ -137,12 +146,49 @@ public class StartOfRound : NetworkBehaviour
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
     public Dictionary<ulong, int> ClientPlayerList = new();
     public int collidersAndRoomMaskAndDefault = (1 << 0) | (1 << 8) | (1 << 11);
+    public SelectableLevel[] levels = new SelectableLevel[0];
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() { Instance = this; }
 
+    // The host lands on currentLevel with randomMapSeed; every peer builds the floor, then the
+    // host spawns what the floor holds.
+    public void StartGame()
+    {
+        if (IsServer) SendRpc(nameof(StartGame), w => { w.Write(currentLevel.levelID); w.Write(randomMapSeed); });
+        var rm = RoundManager.Instance;
+        rm.GenerateNewFloor();
+        var entrance = RoundManager.FindMainEntranceScript(false);
+        foreach (var p in allPlayerScripts)
+        {
+            p.transform.position = entrance != null ? entrance.entrancePoint.position : Vector3.zero;
+            p.serverPlayerPosition = p.transform.position;
+        }
+        if (!IsServer) return;
+        rm.SpawnSyncedProps();
+        rm.SpawnScrapInLevel();
+        rm.SpawnMapObjects();
+    }
+
+    // The day ends: the level and the scrap left in it go.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShipHasLeft() { }
+    public void ShipHasLeft()
+    {
+        if (IsServer) SendRpc(nameof(ShipHasLeft), null);
+        Engine.Print("the ship has left");
+        RoundManager.Instance?.UnloadLevel();
+    }
+
+    protected internal override void ReceiveRpc(string method, System.IO.BinaryReader r)
+    {
+        if (method == nameof(StartGame))
+        {
+            currentLevel = levels[r.ReadInt32()];
+            randomMapSeed = r.ReadInt32();
+            StartGame();
+        }
+        else if (method == nameof(ShipHasLeft)) ShipHasLeft();
+    }
 }
 
 public class RoundManager : NetworkBehaviour
@@ -154,7 +200,105 @@ public class RoundManager : NetworkBehaviour
     public List<GameObject> spawnedSyncedObjects = new();
     public Transform spawnedScrapContainer;
 
-    void Awake() { Instance = this; }
+    /// <summary>Not the game's: the layout the level is built from (see Layout).</summary>
+    public static string LayoutText = "";
+
+    void Awake() { Instance = this; dungeonGenerator = gameObject.AddComponent<DunGen.RuntimeDungeon>(); }
+
+    // Every peer builds the same floor from the map seed (here, from the layout).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GenerateNewFloor()
+    {
+        var level = StartOfRound.Instance.currentLevel;
+        Engine.Print($"generating the floor of {level.PlanetName}, seed {StartOfRound.Instance.randomMapSeed}");
+        dungeonGenerator.Generator.CurrentDungeon = Layout.Build(LayoutText, this);
+        dungeonCompletedGenerating = true;
+    }
+
+    // The host spawns the networked doors the door props ask for.
+    public void SpawnSyncedProps()
+    {
+        spawnedSyncedObjects.Clear();
+        foreach (var s in FindObjectsOfType<SpawnSyncedObject>())
+        {
+            var go = Instantiate(s.spawnPrefab, s.transform.position, s.transform.rotation);
+            go.GetComponent<NetworkObject>().Spawn(true);
+            spawnedSyncedObjects.Add(go);
+        }
+    }
+
+    // Vanilla scrap at the active scrap spots, from the map seed; the values follow in one sync.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SpawnScrapInLevel()
+    {
+        var rng = new System.Random(StartOfRound.Instance.randomMapSeed + 2);
+        var pool = StartOfRound.Instance.currentLevel.spawnableScrap;
+        var refs = new List<NetworkObjectReference>(); var values = new List<int>();
+        foreach (var spot in FindObjectsOfType<RandomScrapSpawn>())
+        {
+            if (pool.Count == 0) break;
+            var item = pool[rng.Next(pool.Count)];
+            var go = Instantiate(item.spawnPrefab, spot.transform.position + Vector3.up * item.verticalOffset, Quaternion.identity, spawnedScrapContainer);
+            var g = go.GetComponent<GrabbableObject>();
+            g.fallTime = 0f;
+            g.isInFactory = true;
+            go.GetComponent<NetworkObject>().Spawn();
+            refs.Add(go.GetComponent<NetworkObject>());
+            values.Add(rng.Next(item.minValue, item.maxValue + 1));
+        }
+        Engine.Print($"scrap: {values.Count} pieces worth ${values.Sum()}");
+        StartCoroutine(waitForScrapToSpawnToSync(refs.ToArray(), values.ToArray()));
+    }
+
+    public void SpawnMapObjects()
+    {
+        int n = 0;
+        foreach (var spot in FindObjectsOfType<RandomMapObject>())
+        {
+            var mine = new GameObject("Landmine");
+            mine.transform.SetParent(spot.transform, false);
+            n++;
+        }
+        Engine.Print($"map objects: {n} spawned");
+    }
+
+    public void SyncScrapValuesClientRpc(NetworkObjectReference[] spawnedScrap, int[] allScrapValue)
+    {
+        if (IsServer) SendRpc(nameof(SyncScrapValuesClientRpc), w =>
+        {
+            w.Write(spawnedScrap.Length);
+            for (int i = 0; i < spawnedScrap.Length; i++) { w.Write(spawnedScrap[i].NetworkObjectId); w.Write(allScrapValue[i]); }
+        });
+        int total = 0;
+        for (int i = 0; i < spawnedScrap.Length && i < allScrapValue.Length; i++)
+            if (spawnedScrap[i].TryGet(out var no) && no.GetComponent<GrabbableObject>() is GrabbableObject g) { g.SetScrapValue(allScrapValue[i]); total += allScrapValue[i]; }
+        Engine.Print($"scrap values synced: {spawnedScrap.Length} pieces, ${total}");
+    }
+
+    protected internal override void ReceiveRpc(string method, System.IO.BinaryReader r)
+    {
+        if (method == nameof(SyncScrapValuesClientRpc))
+        {
+            int n = r.ReadInt32(); var refs = new NetworkObjectReference[n]; var values = new int[n];
+            for (int i = 0; i < n; i++) { refs[i] = new NetworkObjectReference(r.ReadUInt64()); values[i] = r.ReadInt32(); }
+            SyncScrapValuesClientRpc(refs, values);
+        }
+    }
+
+    /// <summary>Not the game's: the moon's scene unloading when the ship has left.</summary>
+    public void UnloadLevel()
+    {
+        if (IsServer)
+            foreach (var g in FindObjectsOfType<GrabbableObject>())
+                if (!g.isInShipRoom && g.playerHeldBy == null && g.NetworkObject != null && g.NetworkObject.IsSpawned) g.NetworkObject.Despawn();
+        foreach (var s in spawnedSyncedObjects) if (s != null && IsServer) s.GetComponent<NetworkObject>().Despawn();
+        var root = dungeonGenerator.Generator.CurrentDungeon;
+        if (root != null) DestroyImmediate(root.gameObject);
+        dungeonGenerator.Generator.CurrentDungeon = null;
+        dungeonCompletedGenerating = false;
+        insideAINodes = new GameObject[0];
+        NavMesh.Clear();
+    }
 
     public static EntranceTeleport FindMainEntranceScript(bool getOutsideEntrance = false)
     {
@@ -172,7 +316,8 @@ public class RoundManager : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator waitForScrapToSpawnToSync(NetworkObjectReference[] spawnedScrap, int[] scrapValues)
     {
-        yield return new WaitForSeconds(0.3f);
+        yield return new WaitForSeconds(0.5f);
+        SyncScrapValuesClientRpc(spawnedScrap, scrapValues);
     }
 
     public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0) =>

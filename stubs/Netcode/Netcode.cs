@@ -68,8 +68,6 @@ namespace Unity.Netcode
         public readonly Queue<byte[]> Outbox = new();
         /// <summary>Not Netcode's: the id of the peer at the other end (the server, or the one client).</summary>
         ulong _remote;
-        /// <summary>Not Netcode's: a ClientRpc or ServerRpc arriving for a spawned object.</summary>
-        public static event Action<NetworkBehaviour, string, BinaryReader> RpcArrived;
 
         void Awake()
         {
@@ -138,7 +136,7 @@ namespace Unity.Netcode
                 case 4:
                     ulong target = r.ReadUInt64(); int index = r.ReadInt32(); var method = r.ReadString();
                     if (SpawnManager.SpawnedObjects.TryGetValue(target, out var obj))
-                        RpcArrived?.Invoke(obj.GetComponents<NetworkBehaviour>()[index], method, r);
+                        obj.GetComponents<NetworkBehaviour>()[index].ReceiveRpc(method, r);
                     break;
             }
         }
@@ -154,6 +152,9 @@ namespace Unity.Netcode
         public ulong OwnerClientId { get; set; }
         public bool IsSpawned { get; private set; }
         public bool AutoObjectParentSync { get; set; } = true;
+
+        /// <summary>Not Netcode's: a scene object, spawned under the same id on every peer as the session starts.</summary>
+        public void SpawnAsSceneObject(ulong id, ulong owner) => Spawned(id, owner);
 
         internal void Spawned(ulong id, ulong owner)
         {
@@ -196,9 +197,12 @@ namespace Unity.Netcode
         public bool IsOwner => NetworkObject != null && NetworkManager.Singleton != null && NetworkObject.OwnerClientId == NetworkManager.Singleton.LocalClientId;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
 
+        /// <summary>Not Netcode's: an RPC of this behaviour from the other peer, its arguments to read.</summary>
+        protected internal virtual void ReceiveRpc(string method, BinaryReader args) { }
+
         /// <summary>
         /// Not Netcode's: sends an RPC of this behaviour to the other peer, its arguments written
-        /// by the caller; it arrives through NetworkManager.RpcArrived.
+        /// by the caller; it arrives at the other peer's ReceiveRpc.
         /// </summary>
         protected void SendRpc(string method, Action<BinaryWriter> args)
         {

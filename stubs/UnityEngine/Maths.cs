@@ -193,6 +193,7 @@ namespace UnityEngine
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f);
         public static float Sin(float f) => MathF.Sin(f);
+        public static float Sign(float f) => f >= 0f ? 1f : -1f;
     }
 
     public struct LayerMask

@@ -1,0 +1,180 @@
+// One peer of the game, host or client, in its own load context: boots the stand-in game with
+// the plugins and runs a player's commands.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace Example
+{
+    public static class Peer
+    {
+        static NetworkManager _net;
+        static GameObject _prefabs;
+        static readonly string[] Moons = { "Alder", "Birch", "Cedar", "Dogwood", "Elm" };
+
+        // name, value range, weight, two-handed
+        static readonly (string name, int min, int max, float weight, bool two)[] Scrap =
+        {
+            ("Gold bar", 102, 210, 1.28f, false), ("Cash register", 80, 160, 1.8f, true), ("Fancy lamp", 60, 128, 1.2f, true),
+            ("Painting", 60, 124, 1.3f, true), ("Golden cup", 40, 80, 1.16f, false), ("Ring", 52, 80, 1.02f, false),
+            ("Perfume bottle", 48, 90, 1.04f, false), ("Large axle", 36, 56, 1.16f, true), ("Tea kettle", 32, 64, 1.1f, false),
+        };
+
+        public static void Boot(string role, string layout, string data, bool menu, bool moons, TextWriter output)
+        {
+            Engine.Peer = role;
+            Engine.Output = output;
+            Paths.ConfigPath = Path.Combine(data, "config");
+            Application.persistentDataPath = data;
+            RoundManager.LayoutText = layout;
+            bool host = role == "host";
+
+            _net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            if (host) _net.StartHost(); else _net.StartClient(1);
+
+            // Prefabs sit under an inactive object, as they are never in the scene themselves.
+            _prefabs = new GameObject("Prefabs");
+            _prefabs.SetActive(false);
+            var items = Scrap.Select(s => MakeItem(s.name, s.min, s.max, s.weight, s.two)).ToList();
+            foreach (var size in new[] { "big", "small" }) Register(Layout.DoorPrefab(size, _prefabs.transform));
+
+            var plugins = new List<Type> { typeof(Vault.Plugin) };
+            if (menu) plugins.Add(typeof(ModMenu.MenuPlugin));
+            if (moons) plugins.Add(typeof(PersistentMoons.Plugin));
+            Chainloader.Start(plugins);
+
+            var gnm = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            gnm.Start();
+
+            // The session: its objects are in the scene on every peer, under the same ids.
+            var session = new GameObject("Session");
+            session.SetActive(false);
+            var players = new PlayerControllerB[2];
+            for (int i = 0; i < 2; i++)
+            {
+                var p = new GameObject("Player" + i);
+                p.transform.SetParent(session.transform);
+                var no = p.AddComponent<NetworkObject>();
+                no.SpawnAsSceneObject(1000010UL + (ulong)i, (ulong)i);
+                players[i] = p.AddComponent<PlayerControllerB>();
+                players[i].playerUsername = i == 0 ? "Ana" : "Ben";
+                players[i].playerClientId = (ulong)i;
+            }
+            gnm.localPlayerController = players[host ? 0 : 1];
+            var sor = Scene<StartOfRound>(session, 1000001);
+            sor.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+            sor.allItemsList.itemsList.AddRange(items);
+            sor.allPlayerScripts = players;
+            sor.ClientPlayerList = new Dictionary<ulong, int> { [0] = 0, [1] = 1 };
+            sor.levels = Moons.Select((n, i) => { var l = ScriptableObject.CreateInstance<SelectableLevel>(); l.name = n + "Level"; l.PlanetName = $"{i} {n}"; l.levelID = i; l.spawnableScrap = items; return l; }).ToArray();
+            Scene<RoundManager>(session, 1000002);
+            Scene<TimeOfDay>(session, 1000003);
+            Scene<HUDManager>(session, 1000004);
+            session.SetActive(true);
+            if (host) _net.ClientConnected(1);
+        }
+
+        static T Scene<T>(GameObject session, ulong id) where T : Component
+        {
+            var go = new GameObject(typeof(T).Name);
+            go.transform.SetParent(session.transform);
+            go.AddComponent<NetworkObject>().SpawnAsSceneObject(id, 0);
+            return go.AddComponent<T>();
+        }
+
+        static void Register(GameObject prefab)
+        {
+            // The editor bakes each prefab's hash from its asset; here, from its name.
+            uint hash = 2166136261;
+            foreach (char c in prefab.name) hash = (hash ^ c) * 16777619;
+            typeof(NetworkObject).GetField("GlobalObjectIdHash", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(prefab.GetComponent<NetworkObject>(), hash);
+            _net.AddNetworkPrefab(prefab);
+        }
+
+        static Item MakeItem(string name, int min, int max, float weight, bool two)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(_prefabs.transform, false);
+            go.layer = 6;
+            go.tag = "PhysicsProp";
+            go.AddComponent<NetworkObject>();
+            go.AddComponent<AudioSource>();
+            var body = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            UnityEngine.Object.DestroyImmediate(body.GetComponent<Collider>());
+            body.name = "Mesh";
+            body.transform.SetParent(go.transform, false);
+            body.transform.localScale = new Vector3(0.3f, 0.2f, 0.2f);
+            body.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit"));
+            go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.2f, 0.2f);
+            var scan = new GameObject("ScanNode");
+            scan.transform.SetParent(go.transform, false);
+            var node = scan.AddComponent<ScanNodeProperties>();
+            node.headerText = name; node.subText = "Value: "; node.nodeType = 2; node.maxRange = 13;
+            var item = ScriptableObject.CreateInstance<Item>();
+            item.name = name.Replace(" ", ""); item.itemName = name; item.isScrap = true; item.minValue = min; item.maxValue = max;
+            item.weight = weight; item.twoHanded = two; item.spawnPrefab = go; item.verticalOffset = 0.1f;
+            var prop = go.AddComponent<PhysicsProp>();
+            prop.itemProperties = item;
+            prop.mainObjectRenderer = body.GetComponent<MeshRenderer>();
+            Register(go);
+            return item;
+        }
+
+        public static void Frame(float dt) => Engine.Frame(dt);
+
+        public static byte[][] Drain()
+        {
+            var all = _net.Outbox.ToArray();
+            _net.Outbox.Clear();
+            return all;
+        }
+
+        public static void Receive(byte[] frame) => _net.Receive(frame);
+
+        public static void Run(string line)
+        {
+            var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var sor = StartOfRound.Instance;
+            switch (a[0])
+            {
+                case "land":
+                    sor.currentLevel = sor.levels[int.Parse(a[1])];
+                    sor.randomMapSeed = int.Parse(a[2]);
+                    Engine.Print($"landing on {sor.currentLevel.PlanetName}, seed {sor.randomMapSeed}");
+                    sor.StartGame();
+                    break;
+                case "leave":
+                    sor.ShipHasLeft();
+                    break;
+                case "look":
+                    Look(line.Substring(line.IndexOf(' ') + 1).Trim());
+                    break;
+                default:
+                    Engine.Print("unknown command: " + line);
+                    break;
+            }
+        }
+
+        // What a player would see of the objects of that name.
+        static void Look(string name)
+        {
+            var found = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name.StartsWith(name)).ToList();
+            // Switched off objects are not found by FindObjectsOfType; their active parents' children are walked too.
+            found = found.Concat(UnityEngine.Object.FindObjectsOfType<Transform>().SelectMany(t => t.Cast<Transform>())
+                .Where(c => !c.gameObject.activeSelf && c.name.StartsWith(name))).Distinct().ToList();
+            if (found.Count == 0) { Engine.Print($"look {name}: nothing"); return; }
+            foreach (var t in found)
+            {
+                var kids = string.Join(", ", t.Cast<Transform>().Select(c => c.name + (c.gameObject.activeSelf ? "" : " (off)")));
+                Engine.Print($"look {t.name}: {(t.gameObject.activeInHierarchy ? "active" : "inactive")} at {t.position}{(kids == "" ? "" : "; children: " + kids)}");
+            }
+        }
+    }
+}
