@@ -77,6 +77,7 @@ namespace Example
             Scene<RoundManager>(session, 1000002);
             Scene<TimeOfDay>(session, 1000003);
             Scene<HUDManager>(session, 1000004);
+            new GameObject("Terminal").AddComponent<Terminal>().transform.SetParent(session.transform);
             session.SetActive(true);
             if (host) _net.ClientConnected(1);
         }
@@ -116,7 +117,7 @@ namespace Example
             var scan = new GameObject("ScanNode");
             scan.transform.SetParent(go.transform, false);
             var node = scan.AddComponent<ScanNodeProperties>();
-            node.headerText = name; node.subText = "Value: "; node.nodeType = 2; node.maxRange = 13;
+            node.headerText = name; node.subText = "Value: "; node.nodeType = 2; node.maxRange = 13; node.requiresLineOfSight = true;
             var item = ScriptableObject.CreateInstance<Item>();
             item.name = name.Replace(" ", ""); item.itemName = name; item.isScrap = true; item.minValue = min; item.maxValue = max;
             item.weight = weight; item.twoHanded = two; item.spawnPrefab = go; item.verticalOffset = 0.1f;
@@ -153,12 +154,76 @@ namespace Example
                 case "leave":
                     sor.ShipHasLeft();
                     break;
+                case "goto":
+                    var to = Where(a);
+                    if (to == null) { Engine.Print("goto: no such place"); break; }
+                    Me.UpdatePlayerPositionServerRpc(to.Value);
+                    Engine.Print($"{Me.playerUsername} is at {to.Value}");
+                    break;
+                case "grab":
+                    var near = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(g => g.playerHeldBy == null && g.NetworkObject != null && g.NetworkObject.IsSpawned)
+                        .OrderBy(g => Vector3.Distance(g.transform.position, Me.transform.position)).FirstOrDefault();
+                    if (near == null || Vector3.Distance(near.transform.position, Me.transform.position) > 3f) { Engine.Print("grab: nothing in reach"); break; }
+                    Me.GrabObjectServerRpc(near.NetworkObject);
+                    Engine.Print($"{Me.playerUsername} holds {near.itemProperties.itemName}");
+                    break;
+                case "use":
+                    var trigger = a[1] == "lever" ? Named("Vault.Panel")?.Find("LeverTrigger") : Box(a[2])?.Find(a[1] == "holder" ? "HolderTrigger" : "DialTrigger");
+                    if (trigger == null) { Engine.Print("use: nothing there"); break; }
+                    trigger.GetComponent<InteractTrigger>().Interact(Me.transform);
+                    break;
+                case "scan":
+                    HUDManager.Instance.PingScan_performed();
+                    break;
+                case "terminal":
+                    var term = UnityEngine.Object.FindObjectsOfType<Terminal>()[0];
+                    term.screenText.text += "\n" + a[1];
+                    term.textAdded = a[1].Length;
+                    foreach (var l in term.ParsePlayerSentence().displayText.TrimEnd().Split('\n')) Engine.Print("terminal: " + l);
+                    break;
+                case "breaker":
+                    RoundManager.Instance.SwitchPower(a[1] == "on");
+                    break;
+                case "apparatus":
+                    UnityEngine.Object.FindObjectsOfType<LungProp>()[0].DisconnectFromMachinery();
+                    break;
                 case "look":
                     Look(line.Substring(line.IndexOf(' ') + 1).Trim());
                     break;
                 default:
                     Engine.Print("unknown command: " + line);
                     break;
+            }
+        }
+
+        static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
+
+        static Transform Named(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name);
+        static Transform Box(string n) => UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name.StartsWith($"Vault.Junction J-{n} "));
+
+        // A point on the floor in front of t.
+        static Vector3 Before(Transform t, float metres)
+        {
+            var p = t.position + t.forward * metres;
+            return Physics.Raycast(p, Vector3.down, out var hit, 3f, StartOfRound.Instance.collidersAndRoomMaskAndDefault) ? hit.point : p;
+        }
+
+        static Vector3? Where(string[] a)
+        {
+            switch (a[1])
+            {
+                case "box": return Box(a[2]) is Transform b ? Before(b, 1f) : null;
+                case "panel": return Named("Vault.Panel") is Transform p ? Before(p, 1.5f) : null;
+                case "item":
+                    int n = int.TryParse(a[^1], out var k) && a.Length > 3 ? k : 0;
+                    var name = string.Join(" ", a.Skip(2).Take(a.Length - 2 - (a.Length > 3 && int.TryParse(a[^1], out _) ? 1 : 0)));
+                    var item = UnityEngine.Object.FindObjectsOfType<GrabbableObject>()
+                        .Where(g => g.itemProperties != null && g.itemProperties.itemName.Equals(name, StringComparison.OrdinalIgnoreCase) && g.playerHeldBy == null)
+                        .OrderBy(g => g.NetworkObjectId).Skip(n).FirstOrDefault();
+                    return item != null ? item.transform.position : null;
+                default:
+                    var f = a.Skip(1).Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    return new Vector3(f[0], f[1], f[2]);
             }
         }
 
@@ -174,6 +239,12 @@ namespace Example
             {
                 var kids = string.Join(", ", t.Cast<Transform>().Select(c => c.name + (c.gameObject.activeSelf ? "" : " (off)")));
                 Engine.Print($"look {t.name}: {(t.gameObject.activeInHierarchy ? "active" : "inactive")} at {t.position}{(kids == "" ? "" : "; children: " + kids)}");
+                foreach (var tr in t.GetComponentsInChildren<InteractTrigger>())
+                    Engine.Print($"  {tr.name}: {(tr.interactable ? tr.hoverTip : "(disabled) " + tr.disabledHoverTip).Replace('\n', ' ')}");
+                foreach (var sn in t.GetComponentsInChildren<ScanNodeProperties>())
+                    Engine.Print($"  scan: {sn.headerText}: {sn.subText}");
+                foreach (var r in t.GetComponentsInChildren<Renderer>().Where(r => r.name.StartsWith("Lamp")))
+                    Engine.Print($"  {r.name}: {r.sharedMaterial.GetColor(r.sharedMaterial.HasProperty("_UnlitColor") ? "_UnlitColor" : "_BaseColor")}");
             }
         }
     }

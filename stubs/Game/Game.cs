@@ -63,6 +63,13 @@ public class InteractTrigger : NetworkBehaviour
     public float cooldownTime = 1f;
     public InteractEvent onInteract = new(), onInteractEarly = new(), onInteractEarlyOtherClients = new(), onStopInteract = new(), onCancelAnimation = new();
     public InteractEventFloat holdingInteractEvent = new();
+
+    // The player presses the trigger; a trigger that isn't interactable refuses.
+    public void Interact(Transform playerTransform)
+    {
+        if (!interactable) { Engine.Print($"refused: {disabledHoverTip.Replace('\n', ' ')}"); return; }
+        onInteract.Invoke(playerTransform.GetComponent<PlayerControllerB>());
+    }
 }
 
 public class GrabbableObject : NetworkBehaviour
@@ -83,7 +90,19 @@ public class GrabbableObject : NetworkBehaviour
 }
 
 public class PhysicsProp : GrabbableObject { }
-public class LungProp : GrabbableObject { }
+public class LungProp : GrabbableObject
+{
+    // Pulled from its machine: the facility's power is gone for the day, on every peer.
+    public void DisconnectFromMachinery()
+    {
+        if (IsServer) SendRpc(nameof(DisconnectFromMachinery), null);
+        Engine.Print("the apparatus was pulled");
+        RoundManager.Instance.powerOffPermanently = true;
+        RoundManager.Instance.FlickerLights(true, true);
+    }
+
+    protected internal override void ReceiveRpc(string method, System.IO.BinaryReader r) => DisconnectFromMachinery();
+}
 public class BreakerBox : NetworkBehaviour { }
 public class EnemyVent : NetworkBehaviour { }
 public class DoorLock : NetworkBehaviour { }
@@ -120,6 +139,49 @@ public class HUDManager : NetworkBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ClearControlTips() { }
+
+    // The scanner: every scan node in range and in sight of the local player.
+    public void PingScan_performed()
+    {
+        var me = GameNetworkManager.Instance.localPlayerController;
+        var eye = me.transform.position + Vector3.up * 1.6f;
+        int n = 0;
+        foreach (var node in FindObjectsOfType<ScanNodeProperties>())
+        {
+            var to = node.transform.position - eye; float d = to.magnitude;
+            if (d < node.minRange || d > node.maxRange) continue;
+            if (node.requiresLineOfSight && Physics.Raycast(eye, to, out var hit, d - 0.05f, 1 << 8, QueryTriggerInteraction.Ignore)) continue;
+            AssignNodeToUIElement(node);
+            n++;
+        }
+        Engine.Print($"scan: {n} nodes");
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AssignNodeToUIElement(ScanNodeProperties node) =>
+        Engine.Print($"scanned: {node.headerText}: {node.subText}");
+}
+
+public class TerminalNode : ScriptableObject
+{
+    public string displayText = "";
+    public bool clearPreviousText = true;
+}
+
+public class Terminal : MonoBehaviour
+{
+    public TMPro.TMP_InputField screenText = new();
+    public int textAdded;
+
+    // The words typed since the terminal last answered; the stand-in knows no word of its own.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public TerminalNode ParsePlayerSentence()
+    {
+        var node = ScriptableObject.CreateInstance<TerminalNode>();
+        var typed = screenText.text.Substring(screenText.text.Length - textAdded);
+        node.displayText = $"[There was no action supplied with the word \"{typed}\".]\n";
+        return node;
+    }
 }
 
 public class GameNetworkManager : MonoBehaviour
@@ -283,6 +345,8 @@ public class RoundManager : NetworkBehaviour
             for (int i = 0; i < n; i++) { refs[i] = new NetworkObjectReference(r.ReadUInt64()); values[i] = r.ReadInt32(); }
             SyncScrapValuesClientRpc(refs, values);
         }
+        else if (method == nameof(PowerSwitchOffClientRpc)) PowerSwitchOffClientRpc();
+        else if (method == nameof(PowerSwitchOnClientRpc)) PowerSwitchOnClientRpc();
     }
 
     /// <summary>Not the game's: the moon's scene unloading when the ship has left.</summary>
@@ -307,11 +371,25 @@ public class RoundManager : NetworkBehaviour
         return null;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PowerSwitchOffClientRpc() { }
+    // The breaker: the host switches the power for every peer.
+    public void SwitchPower(bool on)
+    {
+        if (on) PowerSwitchOnClientRpc(); else PowerSwitchOffClientRpc();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PowerSwitchOnClientRpc() { }
+    public void PowerSwitchOffClientRpc()
+    {
+        if (IsServer) SendRpc(nameof(PowerSwitchOffClientRpc), null);
+        Engine.Print("the breaker is off: the lights go out");
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PowerSwitchOnClientRpc()
+    {
+        if (IsServer) SendRpc(nameof(PowerSwitchOnClientRpc), null);
+        Engine.Print("the breaker is on: the lights come back");
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private IEnumerator waitForScrapToSpawnToSync(NetworkObjectReference[] spawnedScrap, int[] scrapValues)
@@ -344,7 +422,68 @@ namespace GameNetcodeStuff
         public GrabbableObject currentlyHeldObjectServer;
         public ulong playerClientId;
 
+        // The player moved; the server learns where it is now.
+        public void UpdatePlayerPositionServerRpc(Vector3 newPos)
+        {
+            transform.position = newPos;
+            if (IsServer) serverPlayerPosition = newPos;
+            SendRpc(nameof(UpdatePlayerPositionServerRpc), w => { w.Write(newPos.x); w.Write(newPos.y); w.Write(newPos.z); });
+        }
+
+        // The item goes into this player's hands on every peer.
+        public void GrabObjectServerRpc(NetworkObjectReference grabbedObject)
+        {
+            if (!grabbedObject.TryGet(out var no)) return;
+            Hold(no.GetComponent<GrabbableObject>());
+            SendRpc(nameof(GrabObjectServerRpc), w => w.Write(grabbedObject.NetworkObjectId));
+        }
+
+        void Hold(GrabbableObject g)
+        {
+            currentlyHeldObjectServer = g;
+            g.playerHeldBy = this;
+            g.isHeld = true;
+            g.transform.SetParent(transform, false);
+            g.transform.localPosition = new Vector3(0.3f, 1.2f, 0.4f);
+        }
+
+        // The held item is put away for good: the server despawns it.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DespawnHeldObject() { }
+        public void DespawnHeldObject()
+        {
+            if (currentlyHeldObjectServer == null) return;
+            if (IsServer) { DespawnHeldObjectServerRpc(); return; }
+            currentlyHeldObjectServer.playerHeldBy = null;
+            currentlyHeldObjectServer = null;
+            SendRpc(nameof(DespawnHeldObjectServerRpc), null);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void DespawnHeldObjectServerRpc()
+        {
+            var g = currentlyHeldObjectServer;
+            currentlyHeldObjectServer = null;
+            if (g == null) return;
+            g.playerHeldBy = null;
+            g.NetworkObject.Despawn();
+        }
+
+        protected internal override void ReceiveRpc(string method, System.IO.BinaryReader r)
+        {
+            switch (method)
+            {
+                case nameof(UpdatePlayerPositionServerRpc):
+                    var p = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+                    transform.position = p;
+                    if (IsServer) serverPlayerPosition = p;
+                    break;
+                case nameof(GrabObjectServerRpc):
+                    if (new NetworkObjectReference(r.ReadUInt64()).TryGet(out var no)) Hold(no.GetComponent<GrabbableObject>());
+                    break;
+                case nameof(DespawnHeldObjectServerRpc):
+                    if (IsServer) DespawnHeldObjectServerRpc();
+                    break;
+            }
+        }
     }
 }
