@@ -32,6 +32,12 @@ internal static class Game
 
     internal const string Forced = "[Testing]\nForceVault = true\n";
 
-    // The lines after the command that starts with the given text.
-    internal static string After(string output, string command) => output.Substring(output.IndexOf("> " + command, StringComparison.Ordinal));
+    // Seed 1234 on moon 0: the screen is ^ ^ ^ and every dial starts on ~, two turns away.
+    internal static string Box(int n, string who = "") =>
+        $"{who}goto item Fuse 0\n{who}grab\n{who}goto box {n}\n{who}use holder {n}\n{who}use dial {n}\nwait 5.1\n{who}use dial {n}\n";
+
+    internal static readonly string AllLit = "land 0 1234\n" + Box(3) + Box(2) + Box(1) + "wait 10.5\n";
+
+    // The lines after the last command that starts with the given text.
+    internal static string After(string output, string command) => output.Substring(output.LastIndexOf("> " + command, StringComparison.Ordinal));
 }
