@@ -187,6 +187,15 @@ namespace Example
                 case "apparatus":
                     UnityEngine.Object.FindObjectsOfType<LungProp>()[0].DisconnectFromMachinery();
                     break;
+                case "quota":
+                    TimeOfDay.Instance.SetNewProfitQuota();
+                    break;
+                case "fired":
+                    GameNetworkManager.Instance.ResetSavedGameValues();
+                    break;
+                case "menu":
+                    Menu(line.Substring(4).Trim());
+                    break;
                 case "look":
                     Look(line.Substring(line.IndexOf(' ') + 1).Trim());
                     break;
@@ -227,13 +236,34 @@ namespace Example
             }
         }
 
+        // The menu: each entry, or one entry set to a value (on/off for a toggle).
+        static void Menu(string args)
+        {
+            if (args == "")
+            {
+                if (ModMenu.MenuApi.Entries.Count == 0) Engine.Print("menu: no entries");
+                foreach (var e in ModMenu.MenuApi.Entries)
+                {
+                    var why = e.Disabled?.Invoke();
+                    var value = e.Setting != null ? e.Setting.GetSerializedValue() : e.Get() ? "on" : "off";
+                    Engine.Print($"menu [{e.Tab}{(e.Tuning ? " › tuning" : "")}] {e.Label}: {value}{(why != null ? $" (disabled: {why})" : "")}{(e.Note != null ? " - " + e.Note : "")}");
+                }
+                return;
+            }
+            var label = args.StartsWith("\"") ? args.Substring(1, args.IndexOf('"', 1) - 1) : args.Split(' ')[0];
+            var to = args.Substring(args.LastIndexOf(label) + label.Length).Trim(' ', '"');
+            var entry = ModMenu.MenuApi.Entries.FirstOrDefault(e => e.Label == label);
+            if (entry == null) { Engine.Print($"menu: no entry \"{label}\""); return; }
+            var off = entry.Disabled?.Invoke();
+            if (off != null) { Engine.Print($"menu: {label} is disabled: {off}"); return; }
+            if (entry.Setting != null) { entry.Setting.SetSerializedValue(to); Engine.Print($"menu: {label} = {entry.Setting.GetSerializedValue()}"); }
+            else Engine.Print($"menu: {label}: {entry.Set(to == "on")}");
+        }
+
         // What a player would see of the objects of that name.
         static void Look(string name)
         {
-            var found = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name.StartsWith(name)).ToList();
-            // Switched off objects are not found by FindObjectsOfType; their active parents' children are walked too.
-            found = found.Concat(UnityEngine.Object.FindObjectsOfType<Transform>().SelectMany(t => t.Cast<Transform>())
-                .Where(c => !c.gameObject.activeSelf && c.name.StartsWith(name))).Distinct().ToList();
+            var found = Resources.FindObjectsOfTypeAll<Transform>().Where(t => t.name.StartsWith(name) && t.root.name != "Prefabs").ToList();
             if (found.Count == 0) { Engine.Print($"look {name}: nothing"); return; }
             foreach (var t in found)
             {
@@ -243,6 +273,8 @@ namespace Example
                     Engine.Print($"  {tr.name}: {(tr.interactable ? tr.hoverTip : "(disabled) " + tr.disabledHoverTip).Replace('\n', ' ')}");
                 foreach (var sn in t.GetComponentsInChildren<ScanNodeProperties>())
                     Engine.Print($"  scan: {sn.headerText}: {sn.subText}");
+                foreach (var tm in t.GetComponentsInChildren<TextMesh>())
+                    Engine.Print($"  text {tm.name}: {tm.text.Replace('\n', ' ')}");
                 foreach (var r in t.GetComponentsInChildren<Renderer>().Where(r => r.name.StartsWith("Lamp")))
                     Engine.Print($"  {r.name}: {r.sharedMaterial.GetColor(r.sharedMaterial.HasProperty("_UnlitColor") ? "_UnlitColor" : "_BaseColor")}");
             }

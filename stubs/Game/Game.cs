@@ -126,6 +126,16 @@ public class TimeOfDay : NetworkBehaviour
     public static TimeOfDay Instance { get; private set; }
     public int timesFulfilledQuota;
     void Awake() { Instance = this; }
+
+    // The quota was met: a new one begins, on every peer.
+    public void SetNewProfitQuota()
+    {
+        if (IsServer) SendRpc(nameof(SetNewProfitQuota), null);
+        timesFulfilledQuota++;
+        Engine.Print($"quota met: {timesFulfilledQuota} fulfilled");
+    }
+
+    protected internal override void ReceiveRpc(string method, System.IO.BinaryReader r) => SetNewProfitQuota();
 }
 
 public class HUDManager : NetworkBehaviour
@@ -195,8 +205,13 @@ public class GameNetworkManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
 
+    // Fired: the crew starts over from the first quota.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ResetSavedGameValues() { }
+    public void ResetSavedGameValues()
+    {
+        TimeOfDay.Instance.timesFulfilledQuota = 0;
+        Engine.Print("fired: the save starts over");
+    }
 }
 
 public class StartOfRound : NetworkBehaviour
@@ -215,6 +230,7 @@ public class StartOfRound : NetworkBehaviour
 
     // The host lands on currentLevel with randomMapSeed; every peer builds the floor, then the
     // host spawns what the floor holds.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartGame()
     {
         if (IsServer) SendRpc(nameof(StartGame), w => { w.Write(currentLevel.levelID); w.Write(randomMapSeed); });

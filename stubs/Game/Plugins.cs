@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 
 namespace ModMenu
 {
@@ -43,11 +44,43 @@ namespace ModMenu
 
 namespace PersistentMoons
 {
+    // Remembers each moon's map seed for the current quota in the save file; landing on a
+    // remembered moon again replays its seed, and ReplayingToday says so for the day.
     [BepInPlugin("zenlebex.lethalcompany.persistentmoons", "Persistent Moons", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
+        const string Key = "PersistentMoons.seeds";
         public static bool Active { get; private set; }
-        void Awake() { Active = true; }
+
+        void Awake()
+        {
+            Active = true;
+            new Harmony("zenlebex.lethalcompany.persistentmoons").CreateClassProcessor(typeof(Plugin)).Patch();
+        }
+
+        static string File => GameNetworkManager.Instance.currentSaveFileName;
+
+        [HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.StartGame))]
+        [HarmonyPrefix]
+        static void Landing(StartOfRound __instance)
+        {
+            if (!__instance.IsServer) return;
+            // "level:quota" -> seed
+            var seeds = ES3.KeyExists(Key, File) ? ES3.Load<Dictionary<string, int>>(Key, File) : new Dictionary<string, int>();
+            var key = $"{__instance.currentLevel.levelID}:{TimeOfDay.Instance.timesFulfilledQuota}";
+            Layout.ReplayingToday = seeds.TryGetValue(key, out var seed);
+            if (Layout.ReplayingToday) __instance.randomMapSeed = seed;
+            else { seeds[key] = __instance.randomMapSeed; ES3.Save(Key, seeds, File); }
+            new BepInEx.Logging.ManualLogSource("Persistent Moons").LogInfo(Layout.ReplayingToday
+                ? $"replaying {__instance.currentLevel.PlanetName} with seed {seed}" : $"remembering {__instance.currentLevel.PlanetName}'s seed {__instance.randomMapSeed}");
+        }
+
+        [HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.ResetSavedGameValues))]
+        [HarmonyPostfix]
+        static void Fired()
+        {
+            if (ES3.KeyExists(Key, File)) ES3.DeleteKey(Key, File);
+        }
     }
 
     public static class Layout

@@ -73,6 +73,13 @@ namespace UnityEngine
             GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.Components.OfType<T>()).ToArray();
     }
 
+    public static class Resources
+    {
+        // Every live object of the type, active or not, prefabs included.
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
+            GameObject.Live.SelectMany(g => g.Components.OfType<T>()).ToArray();
+    }
+
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T { name = typeof(T).Name };
