@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using BepInEx.Logging;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -37,6 +41,23 @@ internal static class Game
         $"{who}goto item Fuse 0\n{who}grab\n{who}goto box {n}\n{who}use holder {n}\n{who}use dial {n}\nwait 5.1\n{who}use dial {n}\n";
 
     internal static readonly string AllLit = "land 0 1234\n" + Box(3) + Box(2) + Box(1) + "wait 10.5\n";
+
+    // A vault set up on a host in this test's own process, with one player and three boxes 20 m
+    // apart along x; what it logs goes to log.
+    internal static PlayerControllerB HostVault(string player, byte[] symbols, StringWriter log)
+    {
+        Engine.Output = log;
+        Plugin.Log = new ManualLogSource("Vault Puzzles");
+        if (NetworkManager.Singleton == null) new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
+        var p = new GameObject(player).AddComponent<PlayerControllerB>();
+        p.playerUsername = player;
+        new GameObject("StartOfRound").AddComponent<StartOfRound>().allPlayerScripts = new[] { p };
+        Puzzle.Reset();
+        var r = new Result { Chosen = new Candidate { TileIndex = 2 }, Fit = new DoorFit { Root = new GameObject("door") }, Symbols = symbols };
+        for (int i = 0; i < 3; i++) r.Boxes.Add(new Spot { Pos = new Vector3(20 * (i + 1), 1.3f, 0), Normal = Vector3.forward });
+        Puzzle.HostSetup(r);
+        return p;
+    }
 
     // The lines after the last command that starts with the given text.
     internal static string After(string output, string command) => output.Substring(output.LastIndexOf("> " + command, StringComparison.Ordinal));

@@ -1,7 +1,4 @@
 using System.Text.RegularExpressions;
-using BepInEx.Logging;
-using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -106,20 +103,7 @@ public class PuzzleTests
     public void HostActRefusesWhatItMust()
     {
         var log = new System.IO.StringWriter();
-        Engine.Output = log;
-        Plugin.Log = new ManualLogSource("Vault Puzzles");
-        Plugin.UnsealSeconds = new BepInEx.Configuration.ConfigFile("none.cfg", false).Bind("General", "UnsealSeconds", 12f);
-        if (NetworkManager.Singleton == null) new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
-        var sor = new GameObject("StartOfRound").AddComponent<StartOfRound>();
-        var ana = new GameObject("Ana").AddComponent<PlayerControllerB>();
-        ana.playerUsername = "Ana";
-        sor.allPlayerScripts = new[] { ana };
-        Puzzle.Reset();
-        var r = new Result { Chosen = new Candidate { TileIndex = 2 }, Fit = new DoorFit { Root = new GameObject("door") } };
-        r.Fit.Root.transform.position = new Vector3(0, 0, 0);
-        for (int i = 0; i < 3; i++) r.Boxes.Add(new Spot { Pos = new Vector3(20 * (i + 1), 1.3f, 0), Normal = Vector3.forward });
-        r.Symbols = new byte[] { 1, 0, 3 };
-        Puzzle.HostSetup(r);
+        var ana = Game.HostVault("Ana", new byte[] { 1, 0, 3 }, log);
 
         void At(Vector3 p) { ana.transform.position = p; ana.serverPlayerPosition = p; }
         At(Vector3.zero);

@@ -1,6 +1,4 @@
 using System.Text.RegularExpressions;
-using BepInEx.Logging;
-using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -38,16 +36,7 @@ public class SyncTests
     public void DespawnsCountInEitherOrder()
     {
         var log = new System.IO.StringWriter();
-        Engine.Output = log;
-        Plugin.Log = new ManualLogSource("Vault Puzzles");
-        if (NetworkManager.Singleton == null) new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
-        var ben = new GameObject("Ben").AddComponent<PlayerControllerB>();
-        ben.playerUsername = "Ben";
-        new GameObject("StartOfRound").AddComponent<StartOfRound>().allPlayerScripts = new[] { ben };
-        Puzzle.Reset();
-        var r = new Result { Chosen = new Candidate { TileIndex = 2 }, Fit = new DoorFit { Root = new GameObject("door") } };
-        for (int i = 0; i < 3; i++) r.Boxes.Add(new Spot { Pos = new Vector3(20 * (i + 1), 1.3f, 0), Normal = Vector3.forward });
-        Puzzle.HostSetup(r);
+        var ben = Game.HostVault("Ben", new byte[3], log);
         ben.transform.position = ben.serverPlayerPosition = new Vector3(20, 0, 1);
 
         // The despawn first: the act that follows finds it.
