@@ -224,8 +224,9 @@ namespace Example
                 case "box": return Box(a[2]) is Transform b ? Before(b, 1f) : null;
                 case "panel": return Named("Vault.Panel") is Transform p ? Before(p, 1.5f) : null;
                 case "item":
-                    int n = int.TryParse(a[^1], out var k) && a.Length > 3 ? k : 0;
-                    var name = string.Join(" ", a.Skip(2).Take(a.Length - 2 - (a.Length > 3 && int.TryParse(a[^1], out _) ? 1 : 0)));
+                    int n = 0;
+                    bool numbered = a.Length > 3 && int.TryParse(a[^1], out n);
+                    var name = string.Join(" ", a[2..(numbered ? a.Length - 1 : a.Length)]);
                     var item = UnityEngine.Object.FindObjectsOfType<GrabbableObject>()
                         .Where(g => g.itemProperties != null && g.itemProperties.itemName.Equals(name, StringComparison.OrdinalIgnoreCase) && g.playerHeldBy == null)
                         .OrderBy(g => g.NetworkObjectId).Skip(n).FirstOrDefault();

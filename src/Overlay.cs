@@ -40,8 +40,8 @@ namespace Vault
             foreach (var c in r.Candidates)
             {
                 var col = c == r.Chosen ? new Color(1f, 0.8f, 0.1f) : c.Passes ? new Color(0.2f, 1f, 0.3f) : new Color(1f, 0.2f, 0.15f);
-                var box = Registry.Part(_root.transform, PrimitiveType.Cube, $"Candidate {c.TileIndex}", c.Bounds.center, c.Bounds.size, Quaternion.identity, Registry.Glow(col * 0.3f));
-                Label(box.transform.parent, $"Candidate {c.TileIndex} rules", c.Bounds.center + Vector3.up * (c.Bounds.extents.y - 0.3f),
+                Registry.Part(_root.transform, PrimitiveType.Cube, $"Candidate {c.TileIndex}", c.Bounds.center, c.Bounds.size, Quaternion.identity, Registry.Glow(col * 0.3f));
+                Label(_root.transform, $"Candidate {c.TileIndex} rules", c.Bounds.center + Vector3.up * (c.Bounds.extents.y - 0.3f),
                     $"tile {c.TileIndex} {Placement.Clean(c.Tile.name)}{(c == r.Chosen ? " VAULT" : c.Passes ? " PASS" : " FAIL")}\n{c.Rules()}", col);
             }
             if (r.Chosen != null)
