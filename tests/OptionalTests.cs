@@ -6,6 +6,9 @@ namespace Vault.Tests;
 
 public class OptionalTests
 {
+    // The moons plugin replays a seed landed on once before; with remembering off for the first
+    // landing, the second is a replayed day with no record of its own.
+    const string Replayed = "menu \"Remember vaults with Persistent Moons\" false\nland 0 7\nleave\nmenu \"Remember vaults with Persistent Moons\" true\nland 0 8\nleave\n";
     const string OneBox = "land 0 1234\ngoto item Fuse 0\ngrab\ngoto box 3\nuse holder 3\nuse dial 3\nwait 5.1\nuse dial 3\ngoto panel\nscan\nleave\n";
 
     [Fact]
@@ -16,7 +19,7 @@ public class OptionalTests
         Assert.Contains("remembered 0 Alder's vault for its next visit: 0|0|1234|17|0|1|001|002", first);
 
         // The next run with the same data: the same moon replays its vault.
-        var o = Game.Run("land 0 999\nwait 8.5\nlook Vault.Junction J-3\nclient terminal vault\nleave\nquota\nland 0 999\nleave\nfired\nland 0 1234", null, null, data);
+        var o = Game.Run("land 0 999\nwait 8.5\nlook Vault.Junction J-3\nclient terminal vault\nleave\nfired\n" + Replayed + "quota\n" + Replayed, null, null, data);
         Assert.Contains("0 Alder: remembered vault (tile 17, door Sealed), placing from seed 1234", o);
         Assert.Contains("remembered vault restored: door Sealed, fuses --F, dials ~ ~ ^", o);
         Assert.Contains("puzzle: screen ^ ^ ^, remembered, door Sealed", o);
@@ -24,10 +27,10 @@ public class OptionalTests
         Assert.Contains("fuses on a remembered day: 1 in boxes, 0 loose, 2 spawned so there are 3", o);
         Assert.Contains("  scan: JUNCTION J-3 BLUE: live", o);
         Assert.Contains("[client] terminal: Screen: ^ ^ ^", o);
-        // A new quota, then being fired, each give a fresh vault.
-        var quota = Game.After(o, "land 0 999");
-        Assert.Contains("puzzle: screen ~ ~ #, 3 fuses spawned", quota.Substring(0, quota.IndexOf("> leave")));
-        Assert.Contains("puzzle: screen ^ ^ ^, 3 fuses spawned", Game.After(o, "land 0 1234"));
+        // Being fired forgets the record; a new quota leaves the last one's records unread.
+        var fired = Game.After(o, "fired");
+        Assert.Contains("0 Alder is replayed but has no remembered vault: a fresh draw", fired.Substring(0, fired.IndexOf("> quota")));
+        Assert.Contains("0 Alder is replayed but has no remembered vault: a fresh draw", Game.After(o, "quota"));
         Assert.Single(Regex.Matches(o, "remembered vault restored"));
     }
 

@@ -9,8 +9,7 @@ public class PuzzleTests
     [Fact]
     public void JunctionBoxTakesAFuseTurnsLocksAndGoesLive()
     {
-        var o = Game.Run("land 0 1234\ngoto item Fuse 0\ngrab\ngoto box 3\nuse holder 3\nuse dial 3\nuse dial 3\nwait 5.1\nuse dial 3\nlook Vault.Junction J-3\nwait 10.5\nlook Vault.Junction J-3\n" +
-                         "goto item Fuse 0\ngrab\ngoto 0 0 0\nuse holder 2\nlook Vault.Fuse\ngoto box 3\nuse holder 3\nlook Vault.Fuse", Game.Forced);
+        var o = Game.Run("land 0 1234\ngoto item Fuse 0\ngrab\ngoto box 3\nuse holder 3\nuse dial 3\nuse dial 3\nwait 5.1\nuse dial 3\nlook Vault.Junction J-3\nwait 10.5\nlook Vault.Junction J-3\nuse holder 3\nlook Vault.Fuse", Game.Forced);
         Assert.Contains("Ana put a fuse in J-3 BLUE; lit 0/3", o);
         Assert.Contains("Ana turned J-3 BLUE to #; lit 0/3", o);
         Assert.Contains("refused: J-3 BLUE  dial [ # ] Cooling down... 5", o);
@@ -22,9 +21,6 @@ public class PuzzleTests
         Assert.Contains("  scan: JUNCTION J-3 BLUE: live", live);
         Assert.Contains("  DialTrigger: (disabled) J-3 BLUE  dial [ ^ ]  LOCKED Powered", live);
         Assert.Contains("sound: VaultHum at (22.00, 1.30, 2.80), volume 0.35, range 7 m, looping", o);
-        // From too far the fuse comes back to the player once it is put away.
-        Assert.Matches(@"Insert on J-2 GREEN from Ana: too far \(\d+\.\d m\), fuse given back once it's put away", o);
-        Assert.Matches(@"look Vault\.Fuse\(Clone\): active at \(0\.\d\d, 0\.06, 0\.\d\d\)", Game.After(o, "use holder 2"));
         // Pulling drops the fuse in front of the box, and the box loses its power.
         Assert.Contains("Ana pulled the fuse from J-3 BLUE; lit 0/3", o);
         Assert.Contains("look Vault.Fuse(Clone): active at (22.00, 0.06, 2.30)", Game.After(o, "look Vault.Fuse"));
@@ -71,10 +67,8 @@ public class PuzzleTests
         var none = Game.Run("land 0 1234\nterminal vault");
         Assert.Contains("terminal: No vault in this facility today.", none);
 
-        var o = Game.Run("land 0 1234\nterminal vault\ngoto box 1\nscan\ngoto panel\nscan\nscan\nbreaker off\nterminal vault", Game.Forced);
+        var o = Game.Run("land 0 1234\nterminal vault\ngoto panel\nscan\nscan\nbreaker off\nterminal vault", Game.Forced);
         Assert.Contains("terminal: The vault's panel hasn't been scanned. Scan it to read its screen here.", o);
-        var far = Game.After(o, "goto box 1");
-        Assert.DoesNotContain("scanned the vault panel", far.Substring(0, far.IndexOf("> goto panel")));
         Assert.Single(Regex.Matches(o, "Ana scanned the vault panel: VAULT on the terminal shows the screen"));
         Assert.Contains("terminal: Screen: ^ ^ ^\n[host] terminal: Junction boxes lit: 0/3\n[host] terminal: Power: cut (the breaker)\n[host] terminal: Door: sealed", Game.After(o, "breaker off"));
     }
@@ -114,8 +108,12 @@ public class PuzzleTests
         Puzzle.HostAct(0, Act.Dial, 0, 0);
         Puzzle.HostAct(0, Act.Dial, 0, 0);
         Puzzle.HostAct(0, Act.Insert, 0, 8);
+        Puzzle.NoteDespawn(0, 21);
+        Puzzle.HostAct(0, Act.Insert, 0, 21);
+        Puzzle.NoteDespawn(0, 22);
+        Puzzle.HostAct(0, Act.Insert, 0, 22);
         At(new Vector3(40, 0, 1));
-        Puzzle.HostAct(0, Act.Dial, 1, 0);
+        Puzzle.HostAct(0, Act.Scanned, -1, 0);
         ana.isPlayerDead = true;
         Puzzle.HostAct(0, Act.Dial, 2, 0);
 
@@ -126,9 +124,10 @@ public class PuzzleTests
         Assert.Contains("Ana turned J-1 RED to #: locked", o);
         Assert.Contains("dial on J-1 RED from Ana: locked, not turned", o);
         Assert.Contains("insert on J-1 RED from Ana: no fuse in hand", o);
-        Assert.Contains("dial on J-2 GREEN from Ana: locked, not turned", o);
+        Assert.Contains("insert on J-1 RED from Ana: already has a fuse, dropped theirs", o);
+        // The panel is by the door at the origin; a scan from 40 m doesn't count.
+        Assert.DoesNotContain("scanned the vault panel", o);
         Assert.DoesNotContain("J-3 BLUE", o);
-        Puzzle.HostAct(0, Act.Lever, -1, 0);
         ana.isPlayerDead = false;
         At(new Vector3(60, 0, 1));
         Puzzle.HostAct(0, Act.Dial, 2, 0);

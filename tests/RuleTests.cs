@@ -39,6 +39,9 @@ public class DialRuleTests
         Assert.Equal(DialRule.Step.None, DialRule.Tick(true, true, true, ref powered, ref at, 29.9f));
         Assert.Equal(DialRule.Step.Finished, DialRule.Tick(true, true, true, ref powered, ref at, 30f));
         Assert.True(powered);
+        // A powered box stays powered, its clock not started again.
+        Assert.Equal(DialRule.Step.None, DialRule.Tick(true, true, true, ref powered, ref at, 50f));
+        Assert.True(powered);
         Assert.Equal(DialRule.Step.Stopped, DialRule.Tick(true, true, false, ref powered, ref at, 31f));
         Assert.False(powered);
         Assert.Equal(DialRule.Step.None, DialRule.Tick(true, true, false, ref powered, ref at, 32f));
@@ -83,6 +86,7 @@ public class FuseRuleTests
         p.Reachable = true;
         Assert.Null(FuseRule.Reject(p));
         Assert.Equal("no floor under it", FuseRule.Reject(new FuseRule.Probe { OnNav = true }));
+        Assert.Equal("floor 0.40 m off the navmesh", FuseRule.Reject(new FuseRule.Probe { OnNav = true, FloorHit = true, FloorGap = 0.4f }));
     }
 
     [Fact]
@@ -134,6 +138,16 @@ public class RecordTests
     [InlineData("5|2|x|7|1|1|101|302")]
     [InlineData("5|2|1234|7|1|1|1011|302")]
     public void DropsMalformedRecords(string s) => Assert.Null(Persist.Record.Read(s));
+
+    [Fact]
+    public void ADoorRememberedWhileUnsealingComesBackSealed()
+    {
+        Plugin.Log = new BepInEx.Logging.ManualLogSource("Vault Puzzles");
+        Persist.Today = new Persist.Record { Tile = 3, Door = DoorState.Unsealing };
+        var s = new Snapshot { Tile = 3, Door = DoorState.Open, Boxes = new[] { new BoxState(), new BoxState(), new BoxState() } };
+        Assert.True(Persist.Restore(s));
+        Assert.Equal(DoorState.Sealed, s.Door);
+    }
 }
 
 public class SnapshotTests
@@ -178,7 +192,8 @@ public class SnapshotTests
         var good = Bytes(Sample());
         var door = (byte[])good.Clone(); door[10] = 3;
         Assert.Null(Read(door));
-        var count = (byte[])good.Clone(); count[16] = 4;
+        // Four whole boxes: only the count check refuses them.
+        var count = good.Concat(good.Skip(17)).ToArray(); count[16] = 4;
         Assert.Null(Read(count));
         var nan = (byte[])good.Clone(); BitConverter.GetBytes(float.NaN).CopyTo(nan, 17 + 29);
         Assert.Null(Read(nan));

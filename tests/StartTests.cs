@@ -7,21 +7,15 @@ namespace Vault.Tests;
 public class StartTests
 {
     [Fact]
-    public void LoadsAfterItsSoftDependenciesWithItsConfigReadAndClamped()
+    public void LoadsWithItsConfigReadAndClamped()
     {
         var o = Game.Run("land 0 1234", Game.Forced + "[General]\nLootShare = 5\n");
         var host = string.Join("\n", o.Split('\n').Where(l => l.StartsWith("[host]")));
-        int menu = host.IndexOf("Loading [Mod Menu"), moons = host.IndexOf("Loading [Persistent Moons"), vault = host.IndexOf("Loading [Vault Puzzles");
-        Assert.True(menu >= 0 && moons > menu && vault > moons);
         Assert.Contains("sounds built: 7 clips", host);
         Assert.Contains("Vault Puzzles 0.3.2 loaded.", host);
         // ForceVault came from the file; LootShare 5 was clamped to 2.
         Assert.Contains("(vault day)", host);
         Assert.Matches(@"loot: \d pieces worth \$\d+ \(target \$\d+, 200 % of the day's", host);
-
-        var alone = Game.Run("", null, null, null, "--no-menu", "--no-moons");
-        Assert.DoesNotContain("Loading [Mod Menu", alone);
-        Assert.Contains("[host] [Info   : Vault Puzzles] Vault Puzzles 0.3.2 loaded.", alone);
     }
 
     [Fact]

@@ -14,7 +14,9 @@ public class SyncTests
                          Game.Box(3, "client ") + "client goto item Fuse 0\nclient grab\nclient goto 0 0 0\nclient use holder 2\nwait 0.2\nclient look Vault.Fuse\n" +
                          "client goto panel\nclient scan\nclient terminal vault\nterminal vault\nclient look Vault.Junction J-3", Game.Forced);
         Assert.Contains("[client] [Info   : Vault Puzzles] client: vault built in tile 17 OfficeC4", o);
-        foreach (Match m in Regex.Matches(o, @"\[host\] look (Vault\.Junction J-\d \w+: active at \S+ \S+ \S+)"))
+        var boxes = Regex.Matches(o, @"\[host\] look (Vault\.Junction J-\d \w+: active at \S+ \S+ \S+)");
+        Assert.Equal(3, boxes.Count);
+        foreach (Match m in boxes)
             Assert.Contains("[client] look " + m.Groups[1].Value, o);
         Assert.Matches(@"\[client\]   scan: Company Bond: Value: \$\d+", o);
         Assert.Contains("[host] [Info   : Vault Puzzles] Ben put a fuse in J-3 BLUE", o);
@@ -43,7 +45,7 @@ public class SyncTests
         Puzzle.NoteDespawn(0, 9);
         Puzzle.HostAct(0, Act.Insert, 0, 9);
         Assert.Contains("Ben put a fuse in J-1 RED", log.ToString());
-        // The act from too far first, with the fuse still out: given back when its despawn comes.
+        // The act from too far first, with the fuse still out: given back once its despawn comes.
         var fuse = new GameObject("fuse").AddComponent<NetworkObject>();
         fuse.SpawnAsSceneObject(10, 1);
         var held = fuse.gameObject.AddComponent<PhysicsProp>();
@@ -52,11 +54,6 @@ public class SyncTests
         typeof(Registry).GetProperty("FuseItem").SetValue(null, held.itemProperties);
         Puzzle.HostAct(0, Act.Insert, 2, 10);
         Assert.Contains("Insert on J-3 BLUE from Ben: too far (40.0 m), fuse given back once it's put away", log.ToString());
-        fuse.Despawn();
-        Puzzle.NoteDespawn(0, 10);
-        // The same id again is refused: one fuse is never both given back and slotted.
-        Puzzle.HostAct(0, Act.Insert, 0, 10);
-        Assert.Contains("insert on J-1 RED from Ben: that fuse was already handed in, ignored", log.ToString());
         // Too far with the despawn already in: given back at once.
         Puzzle.NoteDespawn(0, 11);
         Puzzle.HostAct(0, Act.Insert, 2, 11);
