@@ -50,8 +50,9 @@ namespace Example
             if (moons) plugins.Add(typeof(PersistentMoons.Plugin));
             Chainloader.Start(plugins);
 
+            // The engine starts the game's network manager on its first frame.
             var gnm = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
-            gnm.Start();
+            Engine.Frame(0f);
 
             // The session: its objects are in the scene on every peer, under the same ids.
             var session = new GameObject("Session");
@@ -65,7 +66,6 @@ namespace Example
                 no.SpawnAsSceneObject(1000010UL + (ulong)i, (ulong)i);
                 players[i] = p.AddComponent<PlayerControllerB>();
                 players[i].playerUsername = i == 0 ? "Ana" : "Ben";
-                players[i].playerClientId = (ulong)i;
             }
             gnm.localPlayerController = players[host ? 0 : 1];
             var sor = Scene<StartOfRound>(session, 1000001);

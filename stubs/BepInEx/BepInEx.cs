@@ -1,4 +1,4 @@
-// Stand-in for BepInEx 5: plugins (BaseUnityPlugin with Logger, Config and Info; BepInPlugin and
+// Stand-in for BepInEx 5: plugins (BaseUnityPlugin with Logger and Config; BepInPlugin and
 // BepInDependency), the chainloader that loads them in dependency order, config files read in
 // BepInEx's format, and log sources that print "[Info   : Name] text".
 using System;
@@ -37,7 +37,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
@@ -49,14 +48,12 @@ namespace BepInEx
     {
         public ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
-        public PluginInfo Info { get; }
 
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
-            Info = Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) ? info : null;
         }
     }
 }
@@ -79,7 +76,6 @@ namespace BepInEx.Bootstrap
             {
                 Metadata = t.GetCustomAttribute<BepInPlugin>(),
                 Dependencies = t.GetCustomAttributes<BepInDependency>().ToList(),
-                Location = t.Assembly.Location,
             }).ToDictionary(i => i.Metadata.GUID);
             var types = plugins.ToDictionary(t => t.GetCustomAttribute<BepInPlugin>().GUID);
             var manager = new GameObject("BepInEx_Manager");
@@ -120,8 +116,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
-        public void LogMessage(object data) => Log("Message", data);
     }
 }
 
@@ -137,42 +131,34 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     }
 
     public class ConfigDescription
     {
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-        { Description = description; AcceptableValues = acceptableValues; Tags = tags; }
+        { AcceptableValues = acceptableValues; }
     }
 
     public abstract class ConfigEntryBase
     {
-        public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, ConfigDescription description)
-        { ConfigFile = file; Definition = definition; SettingType = type; DefaultValue = defaultValue; Description = description; }
+        protected ConfigEntryBase(ConfigDefinition definition, Type type, ConfigDescription description)
+        { Definition = definition; SettingType = type; Description = description; }
 
         protected object Clamp(object v) => Description?.AcceptableValues != null ? Description.AcceptableValues.Clamp(v) : v;
 
@@ -188,22 +174,11 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T _value;
-        public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), defaultValue, description) { _value = (T)Clamp(defaultValue); }
+        internal ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description)
+            : base(definition, typeof(T), description) { _value = (T)Clamp(defaultValue); }
 
-        public T Value
-        {
-            get => _value;
-            set
-            {
-                var v = (T)Clamp(value);
-                if (Equals(v, _value)) return;
-                _value = v;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
-            }
-        }
+        public T Value { get => _value; set => _value = (T)Clamp(value); }
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
@@ -212,13 +187,10 @@ namespace BepInEx.Configuration
     {
         readonly Dictionary<(string, string), string> _read = new();
         readonly Dictionary<(string, string), ConfigEntryBase> _entries = new();
-        public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; }
 
         // Reads "[Section]" headers and "Key = Value" lines; "#" starts a comment.
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             string section = "";
             foreach (var raw in File.ReadAllLines(configPath))
@@ -233,7 +205,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             if (_entries.TryGetValue((section, key), out var had)) return (ConfigEntry<T>)had;
-            var e = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
+            var e = new ConfigEntry<T>(new ConfigDefinition(section, key), defaultValue, configDescription);
             if (_read.TryGetValue((section, key), out var text)) e.SetSerializedValue(text);
             _entries[(section, key)] = e;
             return e;

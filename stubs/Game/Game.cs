@@ -76,7 +76,7 @@ public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
     public PlayerControllerB playerHeldBy;
-    public bool grabbable = true, grabbableToEnemies = true, isInFactory, isInShipRoom, isInElevator, isHeld;
+    public bool grabbable = true, grabbableToEnemies = true, isInFactory, isInShipRoom, isInElevator;
     public float fallTime;
     public int scrapValue;
     public MeshRenderer mainObjectRenderer;
@@ -436,7 +436,6 @@ namespace GameNetcodeStuff
         public bool isPlayerControlled = true, isPlayerDead;
         public Vector3 serverPlayerPosition;
         public GrabbableObject currentlyHeldObjectServer;
-        public ulong playerClientId;
 
         // The player moved; the server learns where it is now.
         public void UpdatePlayerPositionServerRpc(Vector3 newPos)
@@ -458,7 +457,6 @@ namespace GameNetcodeStuff
         {
             currentlyHeldObjectServer = g;
             g.playerHeldBy = this;
-            g.isHeld = true;
             g.transform.SetParent(transform, false);
             g.transform.localPosition = new Vector3(0.3f, 1.2f, 0.4f);
         }

@@ -18,7 +18,7 @@ namespace ModMenu
         public Func<bool> Get;
         public Func<bool, string> Set;
         public ConfigEntryBase Setting;
-        public bool Saved, HostOnly, Tuning;
+        public bool Tuning;
         public Func<string> Disabled;
     }
 
@@ -28,10 +28,10 @@ namespace ModMenu
         static bool _tuning;
 
         public static void Toggle(string tab, string label, Func<bool> get, Func<bool, string> set, bool saved, bool hostOnly, Func<string> disabled, string hint) =>
-            Entries.Add(new Entry { Tab = tab, Label = label, Get = get, Set = set, Saved = saved, HostOnly = hostOnly, Disabled = disabled, Note = hint, Tuning = _tuning });
+            Entries.Add(new Entry { Tab = tab, Label = label, Get = get, Set = set, Disabled = disabled, Note = hint, Tuning = _tuning });
 
         public static void Setting(string tab, ConfigEntryBase entry, string label, bool hostOnly, string note, Func<string> disabled) =>
-            Entries.Add(new Entry { Tab = tab, Label = label, Setting = entry, HostOnly = hostOnly, Note = note, Disabled = disabled, Tuning = _tuning });
+            Entries.Add(new Entry { Tab = tab, Label = label, Setting = entry, Note = note, Disabled = disabled, Tuning = _tuning });
 
         // The entries added inside go under the tab's tuning section.
         public static void Tuning(Action add)

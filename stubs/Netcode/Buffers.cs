@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
@@ -23,7 +23,6 @@ namespace Unity.Netcode
             _max = maxSize < 0 ? size : maxSize;
         }
 
-        public int Length => _bytes.Count;
         public byte[] ToArray() => _bytes.ToArray();
         public void Dispose() { }
 
@@ -37,14 +36,12 @@ namespace Unity.Netcode
         public void WriteValueSafe(in bool v) => Put(new[] { (byte)(v ? 1 : 0) });
         public void WriteValueSafe(in short v) { Span<byte> s = stackalloc byte[2]; BinaryPrimitives.WriteInt16LittleEndian(s, v); Put(s); }
         public void WriteValueSafe(in int v) { Span<byte> s = stackalloc byte[4]; BinaryPrimitives.WriteInt32LittleEndian(s, v); Put(s); }
-        public void WriteValueSafe(in uint v) { Span<byte> s = stackalloc byte[4]; BinaryPrimitives.WriteUInt32LittleEndian(s, v); Put(s); }
         public void WriteValueSafe(in ulong v) { Span<byte> s = stackalloc byte[8]; BinaryPrimitives.WriteUInt64LittleEndian(s, v); Put(s); }
         public void WriteValueSafe(in float v) { Span<byte> s = stackalloc byte[4]; BinaryPrimitives.WriteSingleLittleEndian(s, v); Put(s); }
         public void WriteValueSafe(in Vector3 v) { WriteValueSafe(v.x); WriteValueSafe(v.y); WriteValueSafe(v.z); }
-        public void WriteBytesSafe(byte[] b) => Put(b);
     }
 
-    public struct FastBufferReader : IDisposable
+    public struct FastBufferReader
     {
         readonly byte[] _bytes;
         int _pos;
@@ -55,12 +52,6 @@ namespace Unity.Netcode
             Array.Copy(buffer, offset, _bytes, 0, _bytes.Length);
             _pos = 0;
         }
-
-        public FastBufferReader(FastBufferWriter writer, Collections.Allocator allocator) : this(writer.ToArray(), allocator) { }
-
-        public int Length => _bytes.Length;
-        public int Position => _pos;
-        public void Dispose() { }
 
         // Whether that many bytes are left to read.
         public bool TryBeginRead(int bytes) => _pos + bytes <= _bytes.Length;
@@ -75,17 +66,8 @@ namespace Unity.Netcode
         public void ReadValue(out bool v) => v = Take(1)[0] != 0;
         public void ReadValue(out short v) => v = BinaryPrimitives.ReadInt16LittleEndian(Take(2));
         public void ReadValue(out int v) => v = BinaryPrimitives.ReadInt32LittleEndian(Take(4));
-        public void ReadValue(out uint v) => v = BinaryPrimitives.ReadUInt32LittleEndian(Take(4));
         public void ReadValue(out ulong v) => v = BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
         public void ReadValue(out float v) => v = BinaryPrimitives.ReadSingleLittleEndian(Take(4));
         public void ReadValue(out Vector3 v) { ReadValue(out float x); ReadValue(out float y); ReadValue(out float z); v = new Vector3(x, y, z); }
-        public void ReadValueSafe(out byte v) => ReadValue(out v);
-        public void ReadValueSafe(out bool v) => ReadValue(out v);
-        public void ReadValueSafe(out short v) => ReadValue(out v);
-        public void ReadValueSafe(out int v) => ReadValue(out v);
-        public void ReadValueSafe(out ulong v) => ReadValue(out v);
-        public void ReadValueSafe(out float v) => ReadValue(out v);
-        public void ReadValueSafe(out Vector3 v) => ReadValue(out v);
-        public byte[] ReadRest() => Take(_bytes.Length - _pos).ToArray();
     }
 }

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced }
 
     public class NetworkPrefab { public GameObject Prefab; }
     public class NetworkPrefabs { public List<NetworkPrefab> Prefabs { get; } = new(); }
@@ -30,17 +30,11 @@ namespace Unity.Netcode
         internal CustomMessagingManager(NetworkManager nm) { _nm = nm; }
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
-        public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             if (clientId == _nm.LocalClientId) { Handle(_nm.LocalClientId, messageName, messageStream.ToArray()); return; }
             _nm.Send(w => { w.Write((byte)1); w.Write(messageName); var b = messageStream.ToArray(); w.Write(b.Length); w.Write(b); });
-        }
-
-        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            foreach (var id in _nm.ConnectedClientsIds.ToList()) SendNamedMessage(messageName, id, messageStream, networkDelivery);
         }
 
         internal void Handle(ulong sender, string name, byte[] bytes)
@@ -57,7 +51,6 @@ namespace Unity.Netcode
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }
         public bool IsHost => IsServer && IsClient;
-        public bool IsListening => IsServer || IsClient;
         public ulong LocalClientId { get; private set; }
         public List<ulong> ConnectedClientsIds { get; } = new();
         public NetworkConfig NetworkConfig { get; } = new();
@@ -190,12 +183,8 @@ namespace Unity.Netcode
     {
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
-        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
         public bool IsOwner => NetworkObject != null && NetworkManager.Singleton != null && NetworkObject.OwnerClientId == NetworkManager.Singleton.LocalClientId;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
 
         /// <summary>Not Netcode's: an RPC of this behaviour from the other peer, its arguments to read.</summary>
         protected internal virtual void ReceiveRpc(string method, BinaryReader args) { }

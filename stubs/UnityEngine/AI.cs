@@ -7,13 +7,11 @@ using System.Linq;
 namespace UnityEngine.AI
 {
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
-    public enum NavMeshObstacleShape { Capsule, Box }
+    public enum NavMeshObstacleShape { Box }
 
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public float distance { get; set; }
-        public bool hit { get; set; }
     }
 
     public class NavMeshPath
@@ -26,7 +24,6 @@ namespace UnityEngine.AI
     {
         public NavMeshObstacleShape shape { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public Vector3 center { get; set; }
         public bool carving { get; set; }
         public bool carveOnlyStationary { get; set; } = true;
     }
@@ -64,7 +61,7 @@ namespace UnityEngine.AI
         {
             hit = default;
             if (Nearest(sourcePosition, out var at) < 0 || Vector3.Distance(at, sourcePosition) > maxDistance) return false;
-            hit = new NavMeshHit { position = at, distance = Vector3.Distance(at, sourcePosition), hit = true };
+            hit = new NavMeshHit { position = at };
             return true;
         }
 

@@ -11,13 +11,10 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public enum AudioRolloffMode { Linear, Custom }
+    public enum AudioSourceCurveType { CustomRolloff }
 
-    public class AnimationCurve
-    {
-        public readonly List<(float time, float value)> Keys = new();
-    }
+    public class AnimationCurve { }
 
     public class AudioClip : Object
     {
@@ -33,12 +30,6 @@ namespace UnityEngine
         public bool SetData(float[] data, int offsetSamples)
         {
             Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - offsetSamples * channels));
             return true;
         }
     }

@@ -1,6 +1,7 @@
-// Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, Transform,
-// MonoBehaviour, ScriptableObject), its frame loop, Time, Random and Application: a plain scene
-// of game objects with Awake/Start/Update and coroutines, run a frame at a time by Engine.Frame.
+// Stand-in for Unity's object model (UnityEngine.Object, Resources, ScriptableObject, GameObject,
+// Component, Behaviour, MonoBehaviour, Coroutine, WaitForSeconds), its frame loop, Time, Random
+// and Application: a plain scene of game objects with Awake/Start/Update and coroutines, run a
+// frame at a time by Engine.Frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,9 +13,9 @@ using System.Runtime.CompilerServices;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum Space { World, Self }
+    public enum Space { Self }
 
     public class Object
     {
@@ -24,7 +25,6 @@ namespace UnityEngine
         public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => _id;
         public override string ToString() => $"{name} ({GetType().Name})";
 
         static bool Dead(Object o) => o is null || o.Destroyed;
@@ -35,7 +35,6 @@ namespace UnityEngine
         public override int GetHashCode() => _id;
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
@@ -106,7 +105,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _active;
@@ -225,9 +223,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public Transform transform => gameObject.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => gameObject.GetComponent(t);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -279,8 +275,6 @@ namespace UnityEngine
             Engine.Step(c);
             return c;
         }
-
-        public void StopAllCoroutines() => Engine.Coroutines.RemoveAll(c => c.Owner == this);
     }
 
     public static class Time
@@ -295,7 +289,6 @@ namespace UnityEngine
         static System.Random _rng = new(1);
         public static float value => (float)_rng.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * value;
-        public static int Range(int min, int max) => _rng.Next(min, max);
     }
 
     public static class Application

@@ -5,20 +5,10 @@ using System.Linq;
 
 namespace UnityEngine.Events
 {
-    public class UnityEvent
-    {
-        readonly List<Action> _calls = new();
-        public void AddListener(Action call) => _calls.Add(call);
-        public void RemoveListener(Action call) => _calls.Remove(call);
-        public void Invoke() { foreach (var c in _calls.ToList()) c(); }
-    }
-
     public class UnityEvent<T0>
     {
         readonly List<Action<T0>> _calls = new();
         public void AddListener(Action<T0> call) => _calls.Add(call);
-        public void RemoveListener(Action<T0> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T0 arg) { foreach (var c in _calls.ToList()) c(arg); }
     }
 }

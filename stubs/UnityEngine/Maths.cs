@@ -1,5 +1,5 @@
-// Stand-in for Unity's maths types (UnityEngine.Vector2/3, Quaternion, Color, Bounds, Rect,
-// Mathf, LayerMask, Matrix-free transforms): plain float maths with Unity's conventions
+// Stand-in for Unity's maths types (UnityEngine.Vector3, Vector2, Quaternion, Color, Bounds, Rect,
+// Mathf, LayerMask): plain float maths with Unity's conventions
 // (left-handed, Euler order Z then X then Y, "(x.xx, y.yy, z.zz)" strings).
 using System;
 using System.Globalization;
@@ -10,14 +10,12 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
 
         public static Vector3 zero => new(0, 0, 0);
         public static Vector3 one => new(1, 1, 1);
         public static Vector3 up => new(0, 1, 0);
         public static Vector3 down => new(0, -1, 0);
         public static Vector3 forward => new(0, 0, 1);
-        public static Vector3 back => new(0, 0, -1);
         public static Vector3 right => new(1, 0, 0);
         public static Vector3 left => new(-1, 0, 0);
 
@@ -43,7 +41,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
         // Unity compares vectors approximately.
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
@@ -60,10 +57,6 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new(0, 0);
         public float magnitude => MathF.Sqrt(x * x + y * y);
-        public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public override bool Equals(object o) => o is Vector2 v && v == this;
-        public override int GetHashCode() => HashCode.Combine(x, y);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
@@ -130,7 +123,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color black => new(0, 0, 0, 1);
         public static Color white => new(1, 1, 1, 1);
-        public static Color clear => new(0, 0, 0, 0);
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
@@ -190,7 +182,6 @@ namespace UnityEngine
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-        public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f);
         public static float Sin(float f) => MathF.Sin(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
@@ -203,11 +194,5 @@ namespace UnityEngine
         static LayerMask() { Names[0] = "Default"; Names[8] = "Room"; Names[9] = "InteractableObject"; Names[11] = "Colliders"; Names[22] = "ScanNode"; }
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
-        public static int GetMask(params string[] names)
-        {
-            int m = 0;
-            foreach (var n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
     }
 }

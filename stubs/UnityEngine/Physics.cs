@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public class Collider : Component
     {
@@ -24,19 +24,6 @@ namespace UnityEngine
             axes = new[] { rot * Vector3.right, rot * Vector3.up, rot * Vector3.forward };
             half = new Vector3(Mathf.Abs(s.x * LocalSize.x), Mathf.Abs(s.y * LocalSize.y), Mathf.Abs(s.z * LocalSize.z)) * 0.5f;
         }
-
-        public Bounds bounds
-        {
-            get
-            {
-                Box(out var c, out var a, out var h);
-                var e = new Vector3(
-                    Mathf.Abs(a[0].x) * h.x + Mathf.Abs(a[1].x) * h.y + Mathf.Abs(a[2].x) * h.z,
-                    Mathf.Abs(a[0].y) * h.x + Mathf.Abs(a[1].y) * h.y + Mathf.Abs(a[2].y) * h.z,
-                    Mathf.Abs(a[0].z) * h.x + Mathf.Abs(a[1].z) * h.y + Mathf.Abs(a[2].z) * h.z);
-                return new Bounds(c, e * 2f);
-            }
-        }
     }
 
     public class BoxCollider : Collider
@@ -52,8 +39,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -89,7 +74,7 @@ namespace UnityEngine
                 if (tmin > tmax || tmin <= 0f || face < 0 || tmin > maxDistance) continue;
                 if (any && tmin >= hitInfo.distance) continue;
                 any = true;
-                hitInfo = new RaycastHit { point = origin + dir * tmin, normal = axes[face] * sign, distance = tmin, collider = col };
+                hitInfo = new RaycastHit { point = origin + dir * tmin, normal = axes[face] * sign, distance = tmin };
             }
             return any;
         }

@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { On }
 }
 
 namespace UnityEngine
@@ -35,9 +35,7 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => _values[n] = c;
         public Color GetColor(string n) => _values.TryGetValue(n, out var v) ? (Color)v : Color.black;
         public void SetFloat(string n, float f) => _values[n] = f;
-        public float GetFloat(string n) => _values.TryGetValue(n, out var v) ? (float)v : 0f;
         public void SetTexture(string n, Texture t) => _values[n] = t;
-        public Texture GetTexture(string n) => _values.TryGetValue(n, out var v) ? (Texture)v : null;
     }
 
     public class Texture : Object
@@ -51,7 +49,6 @@ namespace UnityEngine
         readonly Color[] _pixels;
         public Texture2D(int width, int height) { this.width = width; this.height = height; _pixels = new Color[width * height]; }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => _pixels[Mathf.Min(Mathf.Max(y, 0), height - 1) * width + Mathf.Min(Mathf.Max(x, 0), width - 1)];
         public void Apply() { }
     }
 
