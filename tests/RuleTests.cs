@@ -40,7 +40,7 @@ public class DialRuleTests
         Assert.Equal(DialRule.Step.Finished, DialRule.Tick(true, true, true, ref powered, ref at, 30f));
         Assert.True(powered);
         // A powered box stays powered, its clock not started again.
-        Assert.Equal(DialRule.Step.None, DialRule.Tick(true, true, true, ref powered, ref at, 50f));
+        Assert.Equal(DialRule.Step.None, DialRule.Tick(true, true, true, ref powered, ref at, 30.5f));
         Assert.True(powered);
         Assert.Equal(DialRule.Step.Stopped, DialRule.Tick(true, true, false, ref powered, ref at, 31f));
         Assert.False(powered);
