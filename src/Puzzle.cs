@@ -190,7 +190,7 @@ internal static class Puzzle
 
         if (kind == Act.Lever)
         {
-            if (_fit == null || Reach(p, _fit.PanelPos) > ReachLever) { L($"lever from {who}: too far ({Reach(p, _fit.PanelPos):F1} m)"); return; }
+            if (_fit == null || Reach(p, _fit.PanelPos) > ReachLever) { L($"lever from {who}: too far ({(_fit == null ? "no panel" : $"{Reach(p, _fit.PanelPos):F1} m")})"); return; }
             if (s.Door != DoorState.Sealed || !s.AllLit) { L($"lever from {who}: not ready ({s.LitCount}/3 lit, {s.Door}{(s.PowerCut ? ", no power" : "")})"); return; }
             s.Door = DoorState.Unsealing;
             _unsealAt = Time.time + Plugin.UnsealSeconds.Value;
