@@ -65,7 +65,7 @@ namespace Vault
             var eligible = r.Candidates.Where(c => c.Eligible).OrderBy(c => c.PathLen).ToList();
             // The farthest 40%, rounded up and at least one. For example, 7 eligible rooms give
             // ceil(2.8) = 3 far rooms.
-            int far = eligible.Count == 0 ? 0 : Mathf.Max(1, Mathf.CeilToInt(eligible.Count * 0.4f));
+            int far = eligible.Count == 0 ? 0 : Mathf.Max(1, Mathf.CeilToInt(eligible.Count * FarShare));
             for (int i = 0; i < far; i++)
             {
                 eligible[eligible.Count - far + i].Far = true;
@@ -285,7 +285,7 @@ namespace Vault
             }
             c.FloorArea = area;
             // For example, a 6 by 5 m room needs at least 25 of its 30 cells on the navmesh.
-            c.FloorOk = c.MinSide >= 5f && c.FloorArea >= 25f;
+            c.FloorOk = c.MinSide >= MinFloorSide && c.FloorArea >= MinFloorArea;
         }
 
         /// <summary>
@@ -378,7 +378,7 @@ namespace Vault
                 var t = tiles[idx];
                 if (t == v.Tile || t.UsedDoorways.Count < 2) continue;
                 // Straight-line distance, not path distance.
-                if (Vector3.Distance(np, v.DoorPos) < 20f) continue;
+                if (Vector3.Distance(np, v.DoorPos) < BoxFromVault) continue;
                 if (!Wall(np, mask, t, doors, out var s)) continue;
                 var m = t.Placement;
                 s.Node = np;
@@ -403,7 +403,7 @@ namespace Vault
             var branches = picks.Where(s => s.Key.StartsWith("branch")).Concat(picks.Where(s => !s.Key.StartsWith("branch"))).ToList();
             // At each spacing, distinct branches are tried first, then repeats are allowed, before
             // the spacing is lowered. Each pass greedily takes the first spots that fit.
-            foreach (float apart in new[] { 25f, 18f, 12f, 6f })
+            foreach (float apart in new[] { BoxApart, 18f, 12f, 6f })
             {
                 foreach (bool distinct in new[] { true, false })
                 {
@@ -521,7 +521,7 @@ namespace Vault
             // Without StartOfRound, the probes test against all layers.
             int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : Physics.AllLayers;
             var pr = new FuseRule.Probe();
-            if (NavMesh.SamplePosition(spot, out var h, 1.5f, NavMesh.AllAreas))
+            if (NavMesh.SamplePosition(spot, out var h, FuseRule.NavSnap, NavMesh.AllAreas))
             {
                 pr.OnNav = true;
                 var flat = h.position; pr.Shift = new Vector2(flat.x - spot.x, flat.z - spot.z).magnitude;
@@ -529,7 +529,7 @@ namespace Vault
                 { pr.FloorHit = true; pr.FloorGap = Mathf.Abs(fh.point.y - flat.y); floor = fh.point; }
                 pr.Embedded = Physics.CheckSphere(floor + Vector3.up * 0.12f, 0.08f, mask, QueryTriggerInteraction.Ignore);
                 // A 0.2 m radius column from 0.45 to 1.6 m above the floor must be clear.
-                pr.Blocked = Physics.CheckCapsule(floor + Vector3.up * 0.45f, floor + Vector3.up * 1.6f, 0.2f, mask, QueryTriggerInteraction.Ignore);
+                pr.Blocked = Physics.CheckCapsule(floor + Vector3.up * 0.45f, floor + Vector3.up * FuseRule.Headroom, FuseRule.ClearRadius, mask, QueryTriggerInteraction.Ignore);
                 pr.InVault = r.Chosen != null && r.Chosen.Inside(floor);
                 // If the spot is off the navmesh, only OnNav is left false and len stays -1.
                 len = PathLen(r.Entrance, floor); pr.Reachable = len >= 0;

@@ -265,7 +265,7 @@ internal static class Puzzle
         switch (step)
         {
             case DialRule.Step.Started:
-                Changed0(s, Fx.PowerUp, i, $"{Names[i]} powering up ({10f:F0} s)");
+                Changed0(s, Fx.PowerUp, i, $"{Names[i]} powering up ({DialRule.PowerUp:F0} s)");
                 break;
             case DialRule.Step.Finished:
                 Changed0(s, Fx.Powered, i, $"{Names[i]} powered: live");
@@ -286,7 +286,7 @@ internal static class Puzzle
         int show = FuseRule.Missing(inBoxes, loose);
         for (int i = 0; i < show; i++)
             Registry.SpawnFuse(_fuseSpots.Count > 0 ? _fuseSpots[i % _fuseSpots.Count] : _fit != null ? _fit.PanelPos : Vector3.zero);
-        L($"fuses on a remembered day: {inBoxes} in boxes, {loose} loose{(show > 0 ? $", {show} spawned so there are {3}" : "")}");
+        L($"fuses on a remembered day: {inBoxes} in boxes, {loose} loose{(show > 0 ? $", {show} spawned so there are {FuseRule.Count}" : "")}");
     }
 
     private static void Changed0(Snapshot s, Fx fx, int box, string what)

@@ -82,8 +82,8 @@ namespace Vault
                 // A NaN timer would make any comparison against it false, so the whole snapshot is
                 // refused.
                 if (float.IsNaN(cd) || float.IsNaN(pa)) return null;
-                b.CoolUntil = DialRule.FromWire(cd, Time.time, 5f);
-                b.PowerAt = DialRule.FromWire(pa, Time.time, 10f);
+                b.CoolUntil = DialRule.FromWire(cd, Time.time, DialRule.Cooldown);
+                b.PowerAt = DialRule.FromWire(pa, Time.time, DialRule.PowerUp);
                 s.Boxes[i] = b;
             }
             return s;
