@@ -59,9 +59,9 @@ namespace Vault
             List<Renderer> doorRs = v.DoorObject != null
                 ? Renderers(v.DoorObject) : new List<Renderer>();
             Rect leaf;
-            float hingeLine, sillDepth;
+            float hingeLine;
             if (doorRs.Count > 0 &&
-                Measure(doorRs, origin, right, up, outDir, out leaf, out hingeLine, out sillDepth))
+                Measure(doorRs, origin, right, up, outDir, out leaf, out hingeLine, out _))
             {
                 d.Source = $"{doorRs.Count} renderers of {Placement.Clean(v.DoorObject.name)}";
             }
@@ -79,9 +79,8 @@ namespace Vault
 
             // Frame and lintel when the skin brings its own: measure those
             // meshes for their size and how deep they reach.
-            var prefab = v.Door.UsedDoorPrefabInstance
+            var doorPrefab = v.Door.UsedDoorPrefabInstance
                 ?? v.Door.ConnectedDoorway?.UsedDoorPrefabInstance;
-            GameObject doorPrefab = prefab;
             float fDepth = hingeLine;
             if (doorPrefab != null)
             {
@@ -90,7 +89,7 @@ namespace Vault
                 var frameRs = Renderers(doorPrefab).Except(doorRs).ToList();
                 if (frameRs.Count > 0 &&
                     Measure(frameRs, origin, right, up, outDir,
-                        out Rect frame, out sillDepth, out float fd))
+                        out Rect frame, out _, out float fd))
                 {
                     d.Frame = frame.size;
                     fDepth = Mathf.Max(fDepth, fd);

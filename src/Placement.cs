@@ -29,7 +29,7 @@ namespace Vault
             var so = StartOfRound.Instance;
             var dungeon = rm?.dungeonGenerator?.Generator?.CurrentDungeon;
 
-            var r = new Result { };
+            var r = new Result();
             // Set before any early return, so readers of Last see this round's result even when
             // there is no dungeon.
             Last = r;

@@ -38,17 +38,17 @@ namespace Vault
             w.WriteValueSafe(Seed); w.WriteValueSafe(Rev);
             w.WriteValueSafe(Tile); w.WriteValueSafe((byte)Door);
             w.WriteValueSafe(PowerCut); w.WriteValueSafe(Scanned);
-            for (int i = 0; i < 3; i++) { byte s = Sym[i]; w.WriteValueSafe(s); }
+            for (int i = 0; i < 3; i++) { w.WriteValueSafe(Sym[i]); }
             // Read rejects more than three boxes, so the writer must never hold more.
-            byte n = (byte)Boxes.Length; w.WriteValueSafe(n);
+            w.WriteValueSafe((byte)Boxes.Length);
             foreach (var b in Boxes)
             {
                 w.WriteValueSafe(b.Pos); w.WriteValueSafe(b.Normal);
                 w.WriteValueSafe(b.Tile); w.WriteValueSafe(b.HasFuse); w.WriteValueSafe(b.Dial); w.WriteValueSafe(b.Powered);
                 // Timers are converted against the local Time.time on each side, since Time.time
                 // differs between peers.
-                float cd = DialRule.ToWire(b.CoolUntil, Time.time); w.WriteValueSafe(cd);
-                float pa = DialRule.ToWire(b.PowerAt, Time.time); w.WriteValueSafe(pa);
+                w.WriteValueSafe(DialRule.ToWire(b.CoolUntil, Time.time));
+                w.WriteValueSafe(DialRule.ToWire(b.PowerAt, Time.time));
             }
         }
 
