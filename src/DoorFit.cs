@@ -380,13 +380,13 @@ namespace Vault
             // stays active.
             foreach (Transform child in door.transform)
                 if (child.gameObject.activeSelf) { child.gameObject.SetActive(false); kept++; }
-            int root0 = 0;
-            foreach (var r in door.GetComponents<Renderer>()) { r.enabled = false; root0++; }
-            foreach (var c in door.GetComponents<Collider>()) { c.enabled = false; root0++; }
+            int rootOff = 0;
+            foreach (var r in door.GetComponents<Renderer>()) { r.enabled = false; rootOff++; }
+            foreach (var c in door.GetComponents<Collider>()) { c.enabled = false; rootOff++; }
             foreach (var b in door.GetComponents<Behaviour>())
                 if (b is Unity.Netcode.NetworkBehaviour || b is UnityEngine.AI.NavMeshObstacle || b is InteractTrigger)
-                { b.enabled = false; root0++; }
-            return $"{Placement.Clean(door.name)} ({kept} children off, {root0} root components off)";
+                { b.enabled = false; rootOff++; }
+            return $"{Placement.Clean(door.name)} ({kept} children off, {rootOff} root components off)";
         }
     }
 }

@@ -46,24 +46,24 @@ namespace Vault
                 var slice = pool.Skip(pool.Count * band / Count).Take(pool.Count * (band + 1) / Count - pool.Count * band / Count).ToList();
                 // When a band has no spot clear of earlier picks, any spot from the whole pool is
                 // used instead.
-                if (!TakeOne(slice, taken, rng, out var far))
+                if (!TakeOne(slice, taken, rng, out var pick))
                 {
                     // When nothing is left, the remaining fuses go to scan nodes.
-                    if (!TakeOne(pool, taken, rng, out far))
+                    if (!TakeOne(pool, taken, rng, out pick))
                         break;
                 }
-                taken.Add(far.Pos);
+                taken.Add(pick.Pos);
                 // The tag shows where a fuse came from: 0 for a scrap spot, 1 for a scan node, 2
                 // for the entrance.
-                got.Add((far, 0));
+                got.Add((pick, 0));
             }
 
             // Then scan nodes, nearest first, for any fuse still unplaced.
             var scan = nodes.OrderBy(x => x.PathLen).ToList();
-            while (got.Count < Count && TakeOne(scan, taken, rng, out var far))
+            while (got.Count < Count && TakeOne(scan, taken, rng, out var pick))
             {
-                taken.Add(far.Pos);
-                got.Add((far, 1));
+                taken.Add(pick.Pos);
+                got.Add((pick, 1));
             }
 
             // Degenerate maps with fewer eligible spots than fuses: spawn them
@@ -71,9 +71,9 @@ namespace Vault
             for (int i = 0; got.Count < Count; i++)
             {
                 // Entrance fallbacks are placed 0, 0.5 and 1.0 m along x, with no siting checks.
-                var pos = new Spot(entrance.Pos + new Vector3(0.5f * i, 0, 0), entrance.PathLen);
-                taken.Add(pos.Pos);
-                got.Add((pos, 2));
+                var spot = new Spot(entrance.Pos + new Vector3(0.5f * i, 0, 0), entrance.PathLen);
+                taken.Add(spot.Pos);
+                got.Add((spot, 2));
             }
             return got;
         }

@@ -85,8 +85,8 @@ namespace Vault
 		{
 			var body = Registry.Mat(new Color(0.34f, 0.37f, 0.36f));
 			var socket = Registry.Mat(new Color(0.12f, 0.12f, 0.13f));
-			var part0 = Registry.Part(go.transform, PrimitiveType.Cube, "Body", new Vector3(0, 0, 0.09f), new Vector3(0.5f, 0.7f, 0.18f), Quaternion.identity, body, true);
-			if (room >= 0) { part0.layer = room; }
+			var bodyPart = Registry.Part(go.transform, PrimitiveType.Cube, "Body", new Vector3(0, 0, 0.09f), new Vector3(0.5f, 0.7f, 0.18f), Quaternion.identity, body, true);
+			if (room >= 0) { bodyPart.layer = room; }
 			Registry.Part(go.transform, PrimitiveType.Cube, "Band", new Vector3(0, 0.3f, 0.182f), new Vector3(0.5f, 0.06f, 0.01f), Quaternion.identity, Registry.Glow(Puzzle.Colours[Index] * 0.8f), false);
 			Registry.Part(go.transform, PrimitiveType.Cube, "HolderSocket", new Vector3(-0.12f, -0.05f, 0.19f), new Vector3(0.14f, 0.26f, 0.025f), Quaternion.identity, socket, false);
 			_fuse = Registry.Part(go.transform, PrimitiveType.Cylinder, "Fuse", new Vector3(-0.12f, -0.05f, 0.235f), new Vector3(0.07f, 0.09f, 0.07f), Quaternion.identity, Registry.Mat(new Color(0.85f, 0.7f, 0.15f)), false);

@@ -140,7 +140,7 @@ namespace Vault
             Tile start = dungeon.MainPathTiles.Count > 0 ? dungeon.MainPathTiles[0] : null;
             // Positions are gathered once. Both child components and positions inside the tile's
             // bounds are checked, so objects not parented to the tile still count.
-            var lungX = UnityEngine.Object.FindObjectsOfType<LungProp>().Select(x => x.transform.position).ToList();
+            var lungs = UnityEngine.Object.FindObjectsOfType<LungProp>().Select(x => x.transform.position).ToList();
             var boxes = UnityEngine.Object.FindObjectsOfType<BreakerBox>().Select(x => x.transform.position).ToList();
             var exits = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().Where(e => !e.isEntranceToBuilding)
                          .Select(x => x.transform.position).ToList();
@@ -162,7 +162,7 @@ namespace Vault
                 // Only the first matching reason is recorded.
                 if (t == start) c.Excluded = "start tile";
                 else if (t.GetComponentInChildren<EntranceTeleport>(true) != null || exits.Any(c.Inside)) c.Excluded = "fire exit";
-                else if (t.GetComponentInChildren<LungProp>(true) != null || lungX.Any(c.Inside)) c.Excluded = "apparatus";
+                else if (t.GetComponentInChildren<LungProp>(true) != null || lungs.Any(c.Inside)) c.Excluded = "apparatus";
                 else if (t.GetComponentInChildren<BreakerBox>(true) != null || boxes.Any(c.Inside)) c.Excluded = "breaker";
                 else
                 {
@@ -400,7 +400,7 @@ namespace Vault
 
             // Branch spots come first, each group keeping its shuffled order, so branches are
             // preferred over the main path.
-            var branches = picks.Where(s => s.Key.StartsWith("branch")).Concat(picks.Where(s => !s.Key.StartsWith("branch"))).ToList();
+            var branchesFirst = picks.Where(s => s.Key.StartsWith("branch")).Concat(picks.Where(s => !s.Key.StartsWith("branch"))).ToList();
             // At each spacing, distinct branches are tried first, then repeats are allowed, before
             // the spacing is lowered. Each pass greedily takes the first spots that fit.
             foreach (float apart in new[] { BoxApart, 18f, 12f, 6f })
@@ -408,7 +408,7 @@ namespace Vault
                 foreach (bool distinct in new[] { true, false })
                 {
                     var chosen = new List<Spot>();
-                    foreach (var s in branches)
+                    foreach (var s in branchesFirst)
                     {
                         if (chosen.Count == 3) break;
                         if (distinct && chosen.Any(p => p.Key == s.Key)) continue;
@@ -487,7 +487,7 @@ namespace Vault
                 foreach (var p in from.OrderBy(p => p.x).ThenBy(p => p.y).ThenBy(p => p.z))
                 {
                     var why = ProbeFuse(r, p, out var floor, out var len);
-                    if (why == null) list.Add(new FuseRule.Spot(N(floor), len));
+                    if (why == null) list.Add(new FuseRule.Spot(ToNumerics(floor), len));
                     else reasons[why] = reasons.TryGetValue(why, out var n) ? n + 1 : 1;
                 }
                 return list;
@@ -503,15 +503,15 @@ namespace Vault
             // Third is the pick's index. In the log, Pool 0 is a scrap spot, 1 an AI node, and
             // anything else the entrance.
             for (int i = 0; i < fuses.Count; i++)
-                r.Fuses.Add(new Fuse { Pos = U(fuses[i].Item1.Pos), Third = i, Pool = fuses[i].Item2, PathLen = fuses[i].Item1.PathLen });
+                r.Fuses.Add(new Fuse { Pos = ToUnity(fuses[i].Item1.Pos), Third = i, Pool = fuses[i].Item2, PathLen = fuses[i].Item1.PathLen });
 
             L($"fuses: {scrap.Count} good scrap spots, {ai.Count} good AI nodes; turned down: " +
               (reasons.Count == 0 ? "none" : string.Join(", ", reasons.Select(kv => $"{kv.Value} {kv.Key}"))) + "; " +
               string.Join("; ", r.Fuses.Select(f => $"{(f.Pool == 0 ? "scrap spot" : f.Pool == 1 ? "AI node" : "entrance")} {f.PathLen:F0} m")));
         }
 
-        private static System.Numerics.Vector3 N(Vector3 v) => new System.Numerics.Vector3(v.x, v.y, v.z);
-        private static Vector3 U(System.Numerics.Vector3 v) => new Vector3(v.X, v.Y, v.Z);
+        private static System.Numerics.Vector3 ToNumerics(Vector3 v) => new System.Numerics.Vector3(v.x, v.y, v.z);
+        private static Vector3 ToUnity(System.Numerics.Vector3 v) => new Vector3(v.X, v.Y, v.Z);
 
         // Why a fuse spot is turned down, or null; floor and length come back
         // from the same pass so they agree.
@@ -543,7 +543,7 @@ namespace Vault
             // Falls back to the raw entrance position when no navmesh lies within 3 m. Its path
             // length is taken as 0.
             if (NavMesh.SamplePosition(r.Entrance, out var h, 3f, NavMesh.AllAreas)) at = h.position;
-            return new FuseRule.Spot(N(at), 0f);
+            return new FuseRule.Spot(ToNumerics(at), 0f);
         }
     }
 }

@@ -184,7 +184,7 @@ internal static class Puzzle
             // The scan counts once per day and reaches 30 m.
             if (s.Scanned || _fit == null || Reach(p, _fit.PanelPos) > 30f) return;
             s.Scanned = true;
-            Changed0(s, Fx.Scanned, -1, who + " scanned the vault panel: VAULT on the terminal shows the screen");
+            Announce(s, Fx.Scanned, -1, who + " scanned the vault panel: VAULT on the terminal shows the screen");
             return;
         }
 
@@ -195,7 +195,7 @@ internal static class Puzzle
             s.Door = DoorState.Unsealing;
             _unsealAt = Time.time + Plugin.UnsealSeconds.Value;
             _nextKlaxon = Time.time + KlaxonEvery;
-            Changed0(s, Fx.Unsealing, -1, who + " pulled the lever: unsealing");
+            Announce(s, Fx.Unsealing, -1, who + " pulled the lever: unsealing");
             return;
         }
 
@@ -231,10 +231,10 @@ internal static class Puzzle
                 // to go back to the holder. Otherwise the fuse is respawned in front of the box.
                 if (b.HasFuse) { if (Unity.Netcode.NetworkManager.Singleton.SpawnManager.SpawnedObjects.ContainsKey(item)) { if (_giveBack.Count < 8) _giveBack.Add((playerIdx, item)); } else Registry.SpawnFuse(b.Pos + b.Normal * 0.5f); L($"insert on {Names[box]} from {who}: already has a fuse, dropped theirs"); return; }
                 b.HasFuse = true;
-                // Passing announce false folds any power step into the single Changed0 below, so
+                // Passing announce false folds any power step into the single Announce below, so
                 // one act produces one revision.
                 PowerStep(s, box, false);
-                Changed0(s, Fx.Inserted, box, who + " put a fuse in " + Names[box]);
+                Announce(s, Fx.Inserted, box, who + " put a fuse in " + Names[box]);
                 break;
 
             case Act.Pull:
@@ -242,7 +242,7 @@ internal static class Puzzle
                 b.HasFuse = false;
                 Registry.SpawnFuse(b.Pos + b.Normal * 0.5f);
                 PowerStep(s, box, false);
-                Changed0(s, Fx.Pulled, box, who + " pulled the fuse from " + Names[box]);
+                Announce(s, Fx.Pulled, box, who + " pulled the fuse from " + Names[box]);
                 break;
 
             case Act.Dial:
@@ -252,7 +252,7 @@ internal static class Puzzle
                 if (res is DialRule.Turn.AlreadyLocked or DialRule.Turn.Cooling) { L($"dial on {Names[box]} from {who}: {(res == DialRule.Turn.Cooling ? $"cooling down ({DialRule.CoolLeft(b.CoolUntil, Time.time):F1} s)" : "locked")}, not turned"); return; }
                 bool locked = res == DialRule.Turn.Locked;
                 PowerStep(s, box, false);
-                Changed0(s, locked ? Fx.Locked : Fx.Dialled, box, $"{who} turned {Names[box]} to {Sym(b.Dial)}{(locked ? ": locked" : "")}");
+                Announce(s, locked ? Fx.Locked : Fx.Dialled, box, $"{who} turned {Names[box]} to {Sym(b.Dial)}{(locked ? ": locked" : "")}");
                 break;
             }
         }
@@ -265,13 +265,13 @@ internal static class Puzzle
         switch (step)
         {
             case DialRule.Step.Started:
-                Changed0(s, Fx.PowerUp, i, $"{Names[i]} powering up ({DialRule.PowerUp:F0} s)");
+                Announce(s, Fx.PowerUp, i, $"{Names[i]} powering up ({DialRule.PowerUp:F0} s)");
                 break;
             case DialRule.Step.Finished:
-                Changed0(s, Fx.Powered, i, $"{Names[i]} powered: live");
+                Announce(s, Fx.Powered, i, $"{Names[i]} powered: live");
                 break;
             case DialRule.Step.Stopped:
-                Changed0(s, Fx.PowerDown, i, $"{Names[i]} lost power");
+                Announce(s, Fx.PowerDown, i, $"{Names[i]} lost power");
                 break;
         }
     }
@@ -283,13 +283,13 @@ internal static class Puzzle
         int inBoxes = s.Boxes.Count(b => b.HasFuse);
         // Fuses in the ship or elevator don't count as loose, so they are replaced.
         int loose = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Count(g => Registry.IsFuse(g) && !g.isInShipRoom && !g.isInElevator);
-        int show = FuseRule.Missing(inBoxes, loose);
-        for (int i = 0; i < show; i++)
+        int missing = FuseRule.Missing(inBoxes, loose);
+        for (int i = 0; i < missing; i++)
             Registry.SpawnFuse(_fuseSpots.Count > 0 ? _fuseSpots[i % _fuseSpots.Count] : _fit != null ? _fit.PanelPos : Vector3.zero);
-        L($"fuses on a remembered day: {inBoxes} in boxes, {loose} loose{(show > 0 ? $", {show} spawned so there are {FuseRule.Count}" : "")}");
+        L($"fuses on a remembered day: {inBoxes} in boxes, {loose} loose{(missing > 0 ? $", {missing} spawned so there are {FuseRule.Count}" : "")}");
     }
 
-    private static void Changed0(Snapshot s, Fx fx, int box, string what)
+    private static void Announce(Snapshot s, Fx fx, int box, string what)
     {
         // Every change bumps Rev. Receive relies on this to drop stale snapshots.
         s.Rev++;
@@ -407,9 +407,9 @@ internal static class Puzzle
             if (cut && s.Door == DoorState.Unsealing)
             {
                 s.Door = DoorState.Sealed;
-                Changed0(s, Fx.Stopped, -1, "the power went off (" + Power.Why + "): unsealing stopped");
+                Announce(s, Fx.Stopped, -1, "the power went off (" + Power.Why + "): unsealing stopped");
             }
-            else Changed0(s, cut ? Fx.PowerOff : Fx.PowerOn, -1, cut ? "the power went off (" + Power.Why + ")" : "the power is back");
+            else Announce(s, cut ? Fx.PowerOff : Fx.PowerOn, -1, cut ? "the power went off (" + Power.Why + ")" : "the power is back");
         }
 
         for (int i = 0; i < s.Boxes.Length; i++) PowerStep(s, i, true);
@@ -422,7 +422,7 @@ internal static class Puzzle
         if (Time.time >= _unsealAt)
         {
             s.Door = DoorState.Open;
-            Changed0(s, Fx.Opened, -1, "the vault door is open");
+            Announce(s, Fx.Opened, -1, "the vault door is open");
         }
         else if (Time.time >= _nextKlaxon)
         {
