@@ -227,33 +227,33 @@ namespace Vault
                     if (turn > spare)
                         panelY = Mathf.Min(faceH - 0.3f, axisY + d.Diameter / 2 + 0.33f);
                 }
-                var ent = Assets.Spawn("VaultRoundDoor", root.transform, "RoundDoor",
+                var model = Assets.Spawn("VaultRoundDoor", root.transform, "RoundDoor",
                     new Vector3(panelX, axisY, cy), d.Diameter / RoundDoor, roomLayer);
-                if (ent != null)
+                if (model != null)
                 {
-                    d.Wheel = ent.transform.Find("Wheel");
+                    d.Wheel = model.transform.Find("Wheel");
                     d.WheelAxis = Vector3.forward;
                 }
                 else
                 {
                     // No bundle: a door and handwheel built from primitives.
-                    var shaft = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-                    UnityEngine.Object.Destroy(shaft.GetComponent<Collider>());
-                    shaft.name = "RoundDoor"; shaft.transform.SetParent(root.transform, false);
-                    shaft.transform.localPosition = new Vector3(panelX, axisY, cy + 0.07f);
+                    var door = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+                    UnityEngine.Object.Destroy(door.GetComponent<Collider>());
+                    door.name = "RoundDoor"; door.transform.SetParent(root.transform, false);
+                    door.transform.localPosition = new Vector3(panelX, axisY, cy + 0.07f);
                     // Tipping the cylinder 90° about x lays its axis along local z, outward. The
                     // primitive is 1 across, so the x and z scales equal the diameter.
-                    shaft.transform.localRotation = Quaternion.Euler(90, 0, 0);
-                    shaft.transform.localScale = new Vector3(d.Diameter, 0.07f, d.Diameter);
-                    shaft.GetComponent<Renderer>().sharedMaterial = dark;
-                    var bar = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
-                    UnityEngine.Object.Destroy(bar.GetComponent<Collider>());
-                    bar.name = "Handwheel"; bar.transform.SetParent(root.transform, false);
-                    bar.transform.localPosition = new Vector3(panelX, axisY, cy + 0.17f);
-                    bar.transform.localRotation = Quaternion.Euler(90, 0, 0);
-                    bar.transform.localScale = new Vector3(0.6f, 0.04f, 0.6f);
-                    bar.GetComponent<Renderer>().sharedMaterial = key;
-                    d.Wheel = bar.transform;
+                    door.transform.localRotation = Quaternion.Euler(90, 0, 0);
+                    door.transform.localScale = new Vector3(d.Diameter, 0.07f, d.Diameter);
+                    door.GetComponent<Renderer>().sharedMaterial = dark;
+                    var wheel = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+                    UnityEngine.Object.Destroy(wheel.GetComponent<Collider>());
+                    wheel.name = "Handwheel"; wheel.transform.SetParent(root.transform, false);
+                    wheel.transform.localPosition = new Vector3(panelX, axisY, cy + 0.17f);
+                    wheel.transform.localRotation = Quaternion.Euler(90, 0, 0);
+                    wheel.transform.localScale = new Vector3(0.6f, 0.04f, 0.6f);
+                    wheel.GetComponent<Renderer>().sharedMaterial = key;
+                    d.Wheel = wheel.transform;
                     d.WheelAxis = Vector3.up; // wheel model: x across, y turns
                 }
             }
